@@ -83,12 +83,7 @@ internal static class Program
                     await source.CopyToAsync(destination).ConfigureAwait(false);
                 await File.WriteAllTextAsync(
                     Path.Combine(transferRoot, "page.json"),
-                    JsonSerializer.Serialize(new
-                    {
-                        width,
-                        height,
-                        pageCount = document.PageCount
-                    })).ConfigureAwait(false);
+                    JsonSerializer.Serialize(new { Width = width, Height = height, PageCount = document.PageCount })).ConfigureAwait(false);
                 // This keeps the document reachable until the page has been rendered and its
                 // results written.
                 GC.KeepAlive(document);
