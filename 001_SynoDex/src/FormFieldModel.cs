@@ -14,7 +14,11 @@ internal sealed class FormWidget
     internal required int Page { get; init; }
     internal required PdfSharp.Pdf.PdfRectangle Rectangle { get; init; }
     internal required Rect Placement { get; init; }
-    internal string OnState { get; set; } = "";
+    /// <summary>
+    /// Name of the non-Off appearance state without the leading slash; stays "Off" when the button
+    /// appearance is unusable.
+    /// </summary>
+    internal string OnState { get; set; } = "Off";
     internal bool Visible { get; init; } = true;
 }
 

@@ -44,7 +44,7 @@ public partial class OcrPdfWindow : Window
     internal OcrPdfWindow(bool available, Func<byte[], int, CancellationToken, Task<BitmapSource?>>? renderer = null)
     {
         renderPreview = renderer ?? ((bytes, page, token) =>
-            IsolatedPdfPreview.RenderAsync(bytes, page, token, pageWidth: 1600));
+            IsolatedPdfPreview.RenderAsync(bytes, page, token, maxPixels: 1600));
         InitializeComponent();
         // Switches this window to software rendering once its handle exists; the handle is not
         // available before SourceInitialized.

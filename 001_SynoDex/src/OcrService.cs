@@ -120,7 +120,7 @@ internal static class OcrService
                 // pt) keeps 300/72, giving 3300 pixels on its long side.
                 double dpi = Math.Min(300d / 72, Math.Min(6000d / Math.Max(size.Width, size.Height), Math.Sqrt(20_000_000d / (size.Width * size.Height))));
                 int renderWidth = Math.Max(208, (int)Math.Round(Math.Max(size.Width, size.Height) * dpi));
-                BitmapSource? bitmap = await IsolatedPdfPreview.RenderAsync(renderBytes, index, cancellation, renderWidth: renderWidth);
+                BitmapSource? bitmap = await IsolatedPdfPreview.RenderAsync(renderBytes, index, cancellation, maxPixels: renderWidth);
                 if (bitmap is null) throw new InvalidOperationException($"Page {index + 1} could not be rendered safely for OCR.");
                 // The same image path is reused for every page, while text outputs get one name
                 // per page index.

@@ -101,7 +101,7 @@ internal static class PdfRedactionService
 
             var size = source.Sizes[i]; int pixels = (int)Math.Ceiling(Math.Max(size.Width, size.Height) * 300 / 72.0);
             if (pixels > 6000 || size.Width * size.Height * Math.Pow(300.0 / 72, 2) > 25_000_000) throw new InvalidOperationException("This page is too large to flatten safely at 300 DPI. No output was created.");
-            var raster = await IsolatedPdfPreview.RenderAsync(source.Bytes, i, cancellation, maximumDimension: Math.Max(208, pixels)) ?? throw new InvalidOperationException($"Page {i + 1} cannot be rendered safely. No output was created.");
+            var raster = await IsolatedPdfPreview.RenderAsync(source.Bytes, i, cancellation, maxPixels: Math.Max(208, pixels)) ?? throw new InvalidOperationException($"Page {i + 1} cannot be rendered safely. No output was created.");
             var burned = Burn(raster, selections.Where(a => a.Page == i)); var encoder = new PngBitmapEncoder(); encoder.Frames.Add(BitmapFrame.Create(burned));
             using var imageStream = new MemoryStream(); encoder.Save(imageStream); imageStream.Position = 0; using var image = XImage.FromStream(imageStream);
             var replacement = output.AddPage(); replacement.Width = XUnit.FromPoint(size.Width); replacement.Height = XUnit.FromPoint(size.Height);

@@ -343,7 +343,7 @@ public partial class SignWindow : Window
         activeTouchDevice = e.TouchDevice;
         var point = e.GetTouchPoint(SignatureInkCanvas).Position;
         activeTouchStroke = new Stroke(
-            new StylusPointCollection { new(point.X, point.Y) },
+            new StylusPointCollection { new StylusPoint(point.X, point.Y) },
             SignatureInkCanvas.DefaultDrawingAttributes.Clone());
         // Refreshing stays off until the finger lifts, so each move does not re-render the
         // signature.

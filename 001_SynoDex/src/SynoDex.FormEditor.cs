@@ -9,54 +9,6 @@ using PdfSharp.Pdf.IO;
 
 namespace SynoDex;
 
-/// <summary>
-/// Kinds other than Text, Checkbox, Radio, Choice and List are always forced read-only by the
-/// reader.
-/// </summary>
-internal enum FormFieldKind { Text, Checkbox, Radio, Choice, List, Signature, Unsupported }
-
-/// <summary>
-/// Export is the value stored in /V; Label is only for display and equals Export when /Opt holds
-/// plain strings.
-/// </summary>
-internal sealed record FormOption(string Export, string Label);
-
-internal sealed class FormWidget
-{
-    public required PdfDictionary Dictionary { get; init; }
-    public int Page { get; init; }
-    public required Rect Placement { get; init; }
-    public required PdfRectangle Rectangle { get; init; }
-    public bool Visible { get; init; }
-    /// <summary>
-    /// Name of the non-Off appearance state without the leading slash; stays "Off" when the button
-    /// appearance is unusable.
-    /// </summary>
-    public string OnState { get; set; } = "Off";
-}
-
-internal sealed class FormFieldModel
-{
-    public required PdfDictionary Dictionary { get; init; }
-    public required string Key { get; init; }
-    public required string Name { get; init; }
-    public required FormFieldKind Kind { get; init; }
-    public bool ReadOnly { get; set; }
-    public bool Multiline { get; init; }
-    public int MaxLength { get; init; }
-    public double FontSize { get; init; }
-    public int Alignment { get; init; }
-    public string Value { get; set; } = "";
-    public string OriginalValue { get; set; } = "";
-    public List<FormOption> Options { get; } = [];
-    public List<FormWidget> Widgets { get; } = [];
-    public string Note { get; set; } = "";
-    /// <summary>
-    /// Ordinal comparison, so a change in letter case alone counts as an edit.
-    /// </summary>
-    public bool Changed => !string.Equals(Value, OriginalValue, StringComparison.Ordinal);
-}
-
 internal sealed class FormDocument : IDisposable
 {
     internal required PdfDocument Pdf { get; init; }
@@ -186,7 +138,7 @@ internal static class AcroFormReader
             "Tx" => FormFieldKind.Text,
             "Btn" when (flags & 65536) != 0 => FormFieldKind.Unsupported,
             "Btn" => (flags & 32768) != 0 ? FormFieldKind.Radio : FormFieldKind.Checkbox,
-            "Ch" when (flags & 131072) != 0 => FormFieldKind.Choice,
+            "Ch" when (flags & 131072) != 0 => FormFieldKind.Combo,
             "Ch" => FormFieldKind.List,
             "Sig" => FormFieldKind.Signature,
             _ => FormFieldKind.Unsupported
@@ -211,7 +163,7 @@ internal static class AcroFormReader
         // Text flags 8192, 1048576, 16777216 and 33554432 (file select, no spell check, comb, rich
         // text) and choice flag 2097152 (commit on change) are not handled, so such fields become
         // read-only.
-        if (kind is FormFieldKind.Signature or FormFieldKind.Unsupported || (kind == FormFieldKind.Text && (flags & (8192 | 1048576 | 16777216 | 33554432)) != 0) || (kind is FormFieldKind.Choice or FormFieldKind.List && (flags & 2097152) != 0))
+        if (kind is FormFieldKind.Signature or FormFieldKind.Unsupported || (kind == FormFieldKind.Text && (flags & (8192 | 1048576 | 16777216 | 33554432)) != 0) || (kind is FormFieldKind.Combo or FormFieldKind.List && (flags & 2097152) != 0))
         {
             field.ReadOnly = true;
             field.Note = kind == FormFieldKind.Signature
@@ -230,7 +182,7 @@ internal static class AcroFormReader
                     field.Options.Add(new FormOption(Text(item), Text(item)));
         // With no /V, a single selected index in /I supplies the value; out-of-range indexes are
         // ignored.
-        if ((kind is FormFieldKind.Choice or FormFieldKind.List) && Inherited(node, "/V") is null && Array(Inherited(node, "/I")) is { Elements.Count: 1 } selected)
+        if ((kind is FormFieldKind.Combo or FormFieldKind.List) && Inherited(node, "/V") is null && Array(Inherited(node, "/I")) is { Elements.Count: 1 } selected)
         {
             var index = Integer(selected.Elements[0]);
             if (index >= 0 && index < field.Options.Count) field.Value = field.Options[index].Export;
@@ -294,7 +246,7 @@ internal static class AcroFormReader
         }
         if ((kind is FormFieldKind.Checkbox or FormFieldKind.Radio) && field.Value.Length == 0)
             field.Value = "Off";
-        if ((kind is FormFieldKind.Choice or FormFieldKind.List) && field.Options.Count == 0)
+        if ((kind is FormFieldKind.Combo or FormFieldKind.List) && field.Options.Count == 0)
         {
             field.ReadOnly = true;
             field.Note = "No supported choice options were found.";
@@ -328,7 +280,7 @@ internal static class AcroFormWriter
             if (field.Kind == FormFieldKind.Text && field.MaxLength > 0 && field.Value.Length > field.MaxLength)
                 throw new InvalidOperationException($"{field.Name} exceeds its maximum length.");
             // Unchanged choice values are allowed through even when they match no option.
-            if (field.Changed && field.Kind is FormFieldKind.Choice or FormFieldKind.List && !field.Options.Any(option => option.Export == field.Value))
+            if (field.Changed && field.Kind is FormFieldKind.Combo or FormFieldKind.List && !field.Options.Any(option => option.Export == field.Value))
                 throw new InvalidOperationException($"Choose an existing option for {field.Name}.");
             // "Off" is always allowed; any other button value must be the on state of a widget.
             if ((field.Kind is FormFieldKind.Checkbox or FormFieldKind.Radio) && field.Value != "Off" && !field.Widgets.Any(widget => widget.OnState == field.Value))
@@ -364,7 +316,7 @@ internal static class AcroFormWriter
                     form.Elements["/DR"] = resources;
                     fresh.Dictionary.Elements.SetString("/DA", $"{helvetica} 11 Tf 0 g");
                 }
-                if (field.Kind is FormFieldKind.Choice or FormFieldKind.List)
+                if (field.Kind is FormFieldKind.Combo or FormFieldKind.List)
                 {
                     var selected = field.Options.FindIndex(option => option.Export == field.Value);
                     PdfArray indexes = new(document.Pdf);
@@ -373,7 +325,7 @@ internal static class AcroFormWriter
                     fresh.Dictionary.Elements["/I"] = indexes;
                 }
             }
-            if (field.Kind is FormFieldKind.Text or FormFieldKind.Choice or FormFieldKind.List)
+            if (field.Kind is FormFieldKind.Text or FormFieldKind.Combo or FormFieldKind.List)
                 foreach (var widget in fresh.Widgets)
                 {
                     var appearance = AcroFormReader.Dict(widget.Dictionary.Elements["/AP"]);

@@ -33,7 +33,7 @@ public partial class WordToPdfWindow : Window
     internal WordToPdfWindow(bool available, Func<WordSource, string, Task>? prepare = null, Func<byte[], int, CancellationToken, Task<System.Windows.Media.Imaging.BitmapSource>>? renderer = null)
     {
         preparePreview = prepare ?? ((item, output) => WordPdfConverter.ConvertAsync(item, output));
-        renderPreview = renderer ?? ((bytes, page, token) => IsolatedPdfPreview.RenderAsync(bytes, page, token, pixelWidth: 1600));
+        renderPreview = renderer ?? ((bytes, page, token) => IsolatedPdfPreview.RenderAsync(bytes, page, token, maxPixels: 1600));
         wordAvailable = available;
         InitializeComponent();
         SourceInitialized += (_, _) =>
