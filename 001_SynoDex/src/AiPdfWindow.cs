@@ -160,7 +160,7 @@ namespace SynoDex
         /// <summary>
         /// Index 0 and any unexpected index fall back to a summary.
         /// </summary>
-        async void Summary_Click(object sender, RoutedEventArgs e) => _ = await AskAsync(null, SummaryMode.SelectedIndex switch { 1 => "plan", 2 => "review", _ => "summary" });
+        async void Summary_Click(object sender, RoutedEventArgs e) => _ = await AskAsync("", SummaryMode.SelectedIndex switch { 1 => "Action Items", 2 => "Key Points", _ => "Short Summary" });
         async void Setup_Click(object sender, RoutedEventArgs e)
         {
             if (MessageBox.Show(this, $"Download local AI?\n\nModel: Qwen2.5 1.5B (Apache-2.0), about 1.12 GB\nRuntime: llama.cpp (MIT), about 18 MB\nStorage: { AiModelSetup.Root }\n\nRequires 64-bit Intel/AMD Windows. 8 GB RAM minimum planning target; 16 GB recommended. CPU only; no NVIDIA GPU needed. Allow 2.5 GB free disk.\n\nOnly model/runtime files are downloaded. Your document is not sent. Internet is needed only for setup.", "Local AI setup", MessageBoxButton.OKCancel, MessageBoxImage.Information) != MessageBoxResult.OK) return;
