@@ -128,7 +128,7 @@ internal static class PdfMarkLayout
             drawing.Freeze();
             Point Normal(double u, double v)
             {
-                var p = m.Transform(new(u * natural.Width, v * natural.Height));
+                var p = m.Transform(new Point(u * natural.Width, v * natural.Height));
                 return new(p.X / rotated.Width, p.Y / rotated.Height);
             }
             var origin = Normal(0, 0);

@@ -87,6 +87,7 @@ public partial class PdfMarksWindow : Window
         return value;
     }
     private MarkRange Range(ComboBox mode, TextBox text) => new(Selected(mode), text.Text);
+    private static string Selected(ComboBox box) => (box.SelectedItem as ComboBoxItem)?.Content?.ToString() ?? "";
     private PdfMarkSettings Settings()
     {
         bool watermark = WatermarkEnabled.IsChecked == true, numbers = NumbersEnabled.IsChecked == true,

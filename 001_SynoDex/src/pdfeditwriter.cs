@@ -11,8 +11,7 @@ internal static class PdfEditWriter
     /// </summary>
     internal static void Save(string source, string output, IReadOnlyList<EditOverlay> objects)
     {
-        if (Path.GetFullPath(source).Equals(Path.GetFullPath(output), StringComparison.OrdinalIgnoreCase))
-            throw new InvalidOperationException("Choose a different filename to keep the original PDF unchanged.");
+        CheckOutput(source, output);
         if (objects.Count == 0)
             throw new InvalidOperationException("Add an object before saving.");
         using PdfDocument document = PdfReader.Open(source, PdfDocumentOpenMode.Modify);
@@ -43,6 +42,17 @@ internal static class PdfEditWriter
                 graphics.Restore(state);
             }
         }
+        SaveBeside(document, output);
+    }
+
+    internal static void CheckOutput(string source, string output)
+    {
+        if (Path.GetFullPath(source).Equals(Path.GetFullPath(output), StringComparison.OrdinalIgnoreCase))
+            throw new InvalidOperationException("Choose a different filename to keep the original PDF unchanged.");
+    }
+
+    internal static void SaveBeside(PdfDocument document, string output)
+    {
         // The file is written next to the output so the move stays on the same volume. The target
         // is replaced only after a full save succeeds, and the finally block removes any leftover
         // temp file.
