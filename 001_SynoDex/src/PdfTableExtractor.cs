@@ -10,6 +10,15 @@ internal sealed record TableExtraction(List<ExtractedTable> Tables, int[] NoText
         $"{Tables.Count} table(s) detected. Review rows and columns before saving."
         + (NoTextPages.Length > 0 ? " No readable text on page(s) " + string.Join(", ", NoTextPages) + ". Run OCR PDF first for scanned pages, then extract again." : "")
         + (NoTablePages.Length > 0 ? " No structured table on page(s) " + string.Join(", ", NoTablePages) + "." : "");
+
+    /// <summary>
+    /// Returns 0-based page indexes: "" selects every page, anything else follows MarkRange's
+    /// page-range rule ("1-3,5" with 10 pages gives [0,1,2,4]).
+    /// </summary>
+    internal static int[] ParseRange(string text, int pageCount) => new MarkRange(text.Length == 0 ? "All pages" : "Page range", text).Resolve(pageCount, -1);
+
+    /// <summary>Drops spaces and reads typographic dashes as hyphens: "1 – 3, 5" becomes "1-3,5".</summary>
+    internal static string NormalizeRange(string text) => string.Concat(text.Where(c => !char.IsWhiteSpace(c))).Replace('–', '-').Replace('—', '-');
 }
 
 internal static class PdfTableExtractor
