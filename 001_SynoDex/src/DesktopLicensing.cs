@@ -25,5 +25,5 @@ internal static class DesktopLicensing
     internal static readonly Uri? Endpoint =
         Uri.TryCreate(Environment.GetEnvironmentVariable("SYNODEX_LICENSE_ENDPOINT"), UriKind.Absolute, out var endpoint) ? endpoint : null;
 
-    internal static Uri Checkout(string deviceId) => new("https://pdftools.example/checkout?device_id=" + Uri.EscapeDataString(deviceId));
+    internal static Uri Checkout(string deviceId) => new("https://www.alvefen.example/checkout?device_id=" + Uri.EscapeDataString(deviceId));
 }

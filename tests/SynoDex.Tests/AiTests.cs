@@ -3,10 +3,8 @@ using Xunit;
 namespace SynoDex.Tests;
 
 [Collection("Profile")]
-public sealed class AiTests : IDisposable
+public sealed class AiTests : TempProfile
 {
-    private readonly string profile = Directory.CreateTempSubdirectory("synodex-ai-").FullName;
-    private readonly string? previous = Environment.GetEnvironmentVariable("XDG_DATA_HOME");
 
     private static readonly AiChunk[] Chunks =
     [
@@ -14,14 +12,6 @@ public sealed class AiTests : IDisposable
         new("c1", 2, "In 2019 the office moved to Lyon. Staff now work from the new building near the station."),
         new("c2", 3, "Contact the support team by email for questions about the service."),
     ];
-
-    public AiTests() => Environment.SetEnvironmentVariable("XDG_DATA_HOME", profile);
-
-    public void Dispose()
-    {
-        Environment.SetEnvironmentVariable("XDG_DATA_HOME", previous);
-        Directory.Delete(profile, true);
-    }
 
     [Fact, System.Runtime.Versioning.UnsupportedOSPlatform("windows")]
     public async Task LocalAiAnswersFromTheChunkThatHoldsTheAnswerAndRefusesWithoutTheModel()

@@ -8,27 +8,16 @@ using Xunit;
 namespace SynoDex.Tests;
 
 [Collection("Profile")]
-public sealed class LicensingTests : IDisposable
+public sealed class LicensingTests : TempProfile
 {
-    private readonly string profile = Directory.CreateTempSubdirectory("synodex-profile-").FullName;
-    private readonly string? home = Environment.GetEnvironmentVariable("HOME"), dataHome = Environment.GetEnvironmentVariable("XDG_DATA_HOME");
     private readonly string folder;
 
     // The gate: every test starts on a fresh profile folder and the free plan.
     public LicensingTests()
     {
-        Environment.SetEnvironmentVariable("HOME", profile);
-        Environment.SetEnvironmentVariable("XDG_DATA_HOME", Directory.CreateDirectory(Path.Combine(profile, "data")).FullName);
         folder = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "SynoDex");
-        Assert.StartsWith(profile, folder);
+        Assert.StartsWith(Profile, folder);
         Assert.False(LicenseManager.IsPro);
-    }
-
-    public void Dispose()
-    {
-        Environment.SetEnvironmentVariable("HOME", home);
-        Environment.SetEnvironmentVariable("XDG_DATA_HOME", dataHome);
-        Directory.Delete(profile, true);
     }
 
     [Fact]

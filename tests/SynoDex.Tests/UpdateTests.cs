@@ -5,19 +5,8 @@ using Xunit;
 namespace SynoDex.Tests;
 
 [Collection("Profile")]
-public sealed class UpdateTests : IDisposable
+public sealed class UpdateTests : TempProfile
 {
-    private readonly string profile = Directory.CreateTempSubdirectory("synodex-update-").FullName;
-    private readonly string? savedDataHome = Environment.GetEnvironmentVariable("XDG_DATA_HOME");
-
-    public UpdateTests() => Environment.SetEnvironmentVariable("XDG_DATA_HOME", profile);
-
-    public void Dispose()
-    {
-        Environment.SetEnvironmentVariable("XDG_DATA_HOME", savedDataHome);
-        Directory.Delete(profile, true);
-    }
-
     private static readonly byte[] Installer = [1, 2, 3, 4, 5];
 
     /// <summary>Serves the 2.4.1 manifest, with the given SHA-256, and the installer's bytes.</summary>
