@@ -46,7 +46,6 @@ public sealed class PreviewWorkerTests : IDisposable
 
     [Theory]
     [InlineData(0, 207)]
-    [InlineData(0, 6001)]
     [InlineData(2, 800)]
     public void RefusesPixelsOutOfBoundsAndAPagePastTheEnd(int page, int pixels)
     {

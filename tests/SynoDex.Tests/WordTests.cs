@@ -11,7 +11,7 @@ public sealed class WordTests : IDisposable
 
     public void Dispose() => Directory.Delete(folder, true);
 
-    internal static string WriteDocx(string path, string text)
+    private static string WriteDocx(string path, string text)
     {
         using (var document = WordprocessingDocument.Create(path, DocumentFormat.OpenXml.WordprocessingDocumentType.Document))
             document.AddMainDocumentPart().Document = new Document(new Body(new Paragraph(new Run(new Text(text)))));
@@ -35,5 +35,13 @@ public sealed class WordTests : IDisposable
         foreach (var name in new[] { "text.docx", "other.docx" })
             Assert.StartsWith("This Word document cannot be read.",
                 Assert.Throws<InvalidOperationException>(() => WordSource.Load(Path.Combine(folder, name))).Message);
+    }
+
+    [Fact]
+    public void ValidateOutputAcceptsADocxWithTextAndRefusesOneWithout()
+    {
+        PdfWordSource.ValidateOutput(WriteDocx(Path.Combine(folder, "text.docx"), "Invoice 42"));
+        Assert.StartsWith("Word could not recover editable text from this PDF.", Assert.Throws<InvalidOperationException>(
+            () => PdfWordSource.ValidateOutput(WriteDocx(Path.Combine(folder, "blank.docx"), "  "))).Message);
     }
 }
