@@ -14,47 +14,13 @@ public partial class SplitWindow : Window
         InitializeComponent();
     }
 
-    private void OpenPdf_Click(object sender, RoutedEventArgs e)
-    {
-        OpenFileDialog dialog = new OpenFileDialog();
-        dialog.Filter = "PDF Files (*.pdf)|*.pdf";
-        dialog.Title = "Open PDF";
-
-        if (dialog.ShowDialog() != true)
-            return;
-
-        // Cleared until the new file is read, so Split refuses to run on an unreadable file.
-        selectedPdfPath = null;
-        SelectedFileText.Text = Path.GetFileName(dialog.FileName);
-        SelectedFileText.ToolTip = dialog.FileName;
-
-        try
-        {
-            using PdfDocument document = PdfReader.Open(dialog.FileName, PdfDocumentOpenMode.Import);
-            DocumentStatusText.Text = document.PageCount == 1 ? "1 page" : $"{document.PageCount} pages";
-            selectedPdfPath = dialog.FileName;
-        }
-        catch
-        {
-            DocumentStatusText.Text = "Unable to open PDF. Choose a readable, unlocked file.";
-        }
-    }
+    private void OpenPdf_Click(object sender, RoutedEventArgs e) =>
+        SinglePdfFile.Open(ref selectedPdfPath, SelectedFileText, DocumentStatusText);
 
     private void SplitPdf_Click(object sender, RoutedEventArgs e)
     {
-        // The limit is checked before the dialogs, and the use is recorded only after every page
-        // is saved. Cancelling or failing costs nothing.
-        if (!UsageManager.CanUse())
-        {
-            MessageBox.Show("You have used all 3 free operations today.", "AlveFen Free Limit", MessageBoxButton.OK, MessageBoxImage.Information);
+        if (!SinglePdfFile.CanStart(selectedPdfPath))
             return;
-        }
-
-        if (string.IsNullOrWhiteSpace(selectedPdfPath))
-        {
-            MessageBox.Show("Please open a PDF first.", "AlveFen", MessageBoxButton.OK, MessageBoxImage.Information);
-            return;
-        }
 
         OpenFolderDialog dialog = new OpenFolderDialog();
         dialog.Title = "Select Folder for Split Pages";
