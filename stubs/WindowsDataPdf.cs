@@ -1,8 +1,9 @@
 // Stand-in for Windows.Data.Pdf, Windows.Storage and Windows.Storage.Streams, which exist only on
 // Windows. It is compiled into the page-preview worker only off Windows and holds just the members
 // that 002_SynoDexPdfRenderer/src/Program.cs calls. The page count and each page's displayed size
-// come from the real PDF through PDFsharp; the page itself is not rendered: the image is a plain
-// white PNG of the requested pixel size.
+// come from the real PDF through PDFsharp, the size in device-independent pixels (1/96 inch) as the
+// real PdfPage.Size gives it; the page itself is not rendered: the image is a plain white PNG of the
+// requested pixel size.
 using System;
 using System.IO;
 using System.IO.Compression;
@@ -63,9 +64,10 @@ namespace Windows.Data.Pdf
             {
                 // Reading CropBox on a page without one would add an empty box, so HasCropBox comes first.
                 var box = page.HasCropBox ? page.CropBox : page.MediaBox;
+                double width = box.Width * 96 / 72, height = box.Height * 96 / 72;
                 return ((page.Rotate % 360) + 360) % 360 is 90 or 270
-                    ? new PageSize(box.Height, box.Width)
-                    : new PageSize(box.Width, box.Height);
+                    ? new PageSize(height, width)
+                    : new PageSize(width, height);
             }).ToArray()));
         }
 

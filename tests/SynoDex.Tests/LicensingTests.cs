@@ -54,14 +54,9 @@ public sealed class LicensingTests : TempProfile
     public void OnlyATokenSignedByAKnownKeyForThisDeviceAndRequestMakesThePlanPro()
     {
         using ECDsa key = ECDsa.Create(ECCurve.NamedCurves.nistP256), forger = ECDsa.Create(ECCurve.NamedCurves.nistP256);
-        var keys = new Dictionary<string, string> { ["test"] = Convert.ToBase64String(key.ExportSubjectPublicKeyInfo()) };
         var now = DateTimeOffset.UtcNow.ToUnixTimeSeconds();
-        var cache = new EntitlementCache(Path.Combine(folder, DesktopLicensing.CacheFileName), "device", keys, DesktopLicensing.Profile);
-        string Token(string device, long expires, ECDsa? signer = null) => Sign(signer ?? key, new
-        {
-            iss = DesktopLicensing.Profile.Issuer, aud = DesktopLicensing.Profile.Audience, sub = device,
-            iat = now - 60, exp = expires, nonce = "nonce", plan = "pro"
-        });
+        var cache = Cache(key);
+        string Token(string device, long expires, ECDsa? signer = null) => ProToken(signer ?? key, device, "nonce", expires);
 
         Assert.False(cache.Accept(Token("other device", now + 3600), "nonce"));
         Assert.False(cache.Accept(Token("device", now + 3600), "other nonce"));
@@ -76,13 +71,23 @@ public sealed class LicensingTests : TempProfile
     [Fact]
     public async Task ARefusedRefreshLeavesThePlanFree()
     {
-        var handler = new RefusingHandler();
-        var cache = new EntitlementCache(Path.Combine(folder, DesktopLicensing.CacheFileName), "device", DesktopLicensing.PublicKeys, DesktopLicensing.Profile);
+        using var key = ECDsa.Create(ECCurve.NamedCurves.nistP256);
+        var handler = new RefusingHandler(key);
+        var cache = Cache(key);
         await LicenseApiClient.RefreshAsync(cache, "device", new HttpClient(handler) { BaseAddress = new Uri("https://license.invalid/") });
         Assert.Equal("/license/check", handler.Path);
         Assert.False(cache.IsPro);
         Assert.False(await LicenseManager.RestoreAsync());
     }
+
+    private EntitlementCache Cache(ECDsa key) => new(Path.Combine(folder, DesktopLicensing.CacheFileName), "device",
+        new Dictionary<string, string> { ["test"] = Convert.ToBase64String(key.ExportSubjectPublicKeyInfo()) }, DesktopLicensing.Profile);
+
+    private static string ProToken(ECDsa key, string device, string? nonce, long expires) => Sign(key, new
+    {
+        iss = DesktopLicensing.Profile.Issuer, aud = DesktopLicensing.Profile.Audience, sub = device,
+        iat = DateTimeOffset.UtcNow.ToUnixTimeSeconds() - 60, exp = expires, nonce, plan = "pro"
+    });
 
     private static string Sign(ECDsa key, object payload)
     {
@@ -91,14 +96,17 @@ public sealed class LicensingTests : TempProfile
         return signed + "." + Base64Url.EncodeToString(key.SignData(Encoding.ASCII.GetBytes(signed), HashAlgorithmName.SHA256));
     }
 
-    private sealed class RefusingHandler : HttpMessageHandler
+    /// <summary>Refuses with 403, yet its body holds a token that would be valid for this device and request.</summary>
+    private sealed class RefusingHandler(ECDsa key) : HttpMessageHandler
     {
         internal string? Path;
 
-        protected override Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken cancellationToken)
+        protected override async Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken cancellationToken)
         {
             Path = request.RequestUri?.AbsolutePath;
-            return Task.FromResult(new HttpResponseMessage(HttpStatusCode.Forbidden));
+            using var body = JsonDocument.Parse(await request.Content!.ReadAsStringAsync(cancellationToken));
+            var token = ProToken(key, "device", body.RootElement.GetProperty("nonce").GetString(), DateTimeOffset.UtcNow.ToUnixTimeSeconds() + 3600);
+            return new HttpResponseMessage(HttpStatusCode.Forbidden) { Content = new StringContent(JsonSerializer.Serialize(new { token })) };
         }
     }
 }

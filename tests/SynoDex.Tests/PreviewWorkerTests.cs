@@ -39,8 +39,9 @@ public sealed class PreviewWorkerTests : IDisposable
         Assert.Equal((800, 533), ((int)System.Buffers.Binary.BinaryPrimitives.ReadUInt32BigEndian(png.AsSpan(16)),
             (int)System.Buffers.Binary.BinaryPrimitives.ReadUInt32BigEndian(png.AsSpan(20))));
         using var json = JsonDocument.Parse(File.ReadAllText(Path.Combine(folder, "page.json")));
-        Assert.Equal(300, json.RootElement.GetProperty("Width").GetDouble());
-        Assert.Equal(200, json.RootElement.GetProperty("Height").GetDouble());
+        // Windows.Data.Pdf gives the size in device-independent pixels: 300 x 200 points.
+        Assert.Equal(400, json.RootElement.GetProperty("Width").GetDouble(), 6);
+        Assert.Equal(266.67, json.RootElement.GetProperty("Height").GetDouble(), 2);
         Assert.Equal(2, json.RootElement.GetProperty("PageCount").GetInt32());
     }
 
