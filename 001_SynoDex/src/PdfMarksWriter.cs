@@ -29,14 +29,7 @@ internal static class PdfMarksWriter
                 graphics.MultiplyTransform(PdfPagePlacement.CreateTransform(page, mark.Placement));
                 var m = mark.Transform;
                 graphics.MultiplyTransform(new XMatrix(m.M11, m.M12, m.M21, m.M22, m.OffsetX, m.OffsetY));
-                if (mark.Appearance.Kind == EditOverlayKind.Image)
-                {
-                    using MemoryStream stream = new(mark.Appearance.ImageBytes!);
-                    using XImage image = XImage.FromStream(stream);
-                    graphics.DrawImage(image, 0, 0, 1, 1);
-                }
-                else if (!mark.Appearance.Outline.IsEmpty())
-                    graphics.DrawPath(new XSolidBrush(XColor.FromArgb((int)Math.Round(mark.Opacity * 255), 0, 0, 0)), PdfEditWriter.CreatePath(mark.Appearance));
+                PdfEditWriter.Draw(graphics, mark.Appearance, new XSolidBrush(XColor.FromArgb((int)Math.Round(mark.Opacity * 255), 0, 0, 0)));
                 graphics.Restore(state);
             }
         }

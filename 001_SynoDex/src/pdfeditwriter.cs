@@ -29,20 +29,29 @@ internal static class PdfEditWriter
                 // The placement maps the unit square onto the page. This is why images are drawn
                 // at 0,0 with size 1x1 and why outlines are normalized below.
                 graphics.MultiplyTransform(PdfPagePlacement.CreateTransform(page, item.Placement));
-                if (item.Kind == EditOverlayKind.Image)
-                {
-                    using MemoryStream stream = new(item.ImageBytes!);
-                    using XImage image = XImage.FromStream(stream);
-                    graphics.DrawImage(image, 0, 0, 1, 1);
-                }
-                else if (!item.Outline.IsEmpty())
-                    graphics.DrawPath(XBrushes.Black, CreatePath(item));
+                Draw(graphics, item, XBrushes.Black);
                 // Restoring after each item stops one item's transform from carrying into the
                 // next.
                 graphics.Restore(state);
             }
         }
         SaveBeside(document, output);
+    }
+
+    /// <summary>
+    /// Draws the item into the unit square: an image stretched over it, or its outline filled with
+    /// brush.
+    /// </summary>
+    internal static void Draw(XGraphics graphics, EditOverlay item, XBrush brush)
+    {
+        if (item.Kind == EditOverlayKind.Image)
+        {
+            using MemoryStream stream = new(item.ImageBytes!);
+            using XImage image = XImage.FromStream(stream);
+            graphics.DrawImage(image, 0, 0, 1, 1);
+        }
+        else if (!item.Outline.IsEmpty())
+            graphics.DrawPath(brush, CreatePath(item));
     }
 
     internal static void CheckOutput(string source, string output)
