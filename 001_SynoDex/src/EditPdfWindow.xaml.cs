@@ -117,7 +117,7 @@ using System.Collections.ObjectModel;using System.Globalization;using System.IO;
  private void ObjectList_Changed(object sender, SelectionChangedEventArgs e) {if(!updatingControls)SelectObject(ObjectList.SelectedItem as EditOverlay);}
  private void Page_MouseDown(object sender, MouseButtonEventArgs e) {SelectObject(null);e.Handled=true;}
  private Point? pointerStart;private Rect gestureOrigin;private double gestureFontSize;private bool resizing;private bool gestureRecorded;private UIElement? captured;
- private void BeginGesture(EditOverlay item,UIElement element,bool resize,MouseButtonEventArgs e) {EndGesture();SelectObject(item);pointerStart=e.GetPosition(PageCanvas);gestureOrigin=item.Placement;gestureFontSize=item.FontSize;resizing=resize;gestureRecorded=false;captured=element;element.CaptureMouse();visuals[item.Id].Focus();e.Handled=true;}
+ private void BeginGesture(EditOverlay item,UIElement element,bool resize,MouseButtonEventArgs e) {EndGesture();visuals[item.Id].Focus();item=(EditOverlay)visuals[item.Id].Tag;SelectObject(item);pointerStart=e.GetPosition(PageCanvas);gestureOrigin=item.Placement;gestureFontSize=item.FontSize;resizing=resize;gestureRecorded=false;captured=element;element.CaptureMouse();e.Handled=true;}
  /// <summary>
  /// Movement under half a pixel is ignored until the gesture starts, so a plain click selects
  /// without adding an undo step. Remember runs once per gesture, on the first real change, so one
