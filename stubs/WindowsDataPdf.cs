@@ -1,6 +1,6 @@
 // Stand-in for Windows.Data.Pdf, Windows.Storage and Windows.Storage.Streams, which exist only on
 // Windows. It is compiled into the page-preview worker only off Windows and holds just the members
-// that 002_SynoDexPdfRenderer/src/Program.cs calls. The page count and each page's displayed size
+// that SynoDex.PdfRenderer/src/Program.cs calls. The page count and each page's displayed size
 // come from the real PDF through PDFsharp, the size in device-independent pixels (1/96 inch) as the
 // real PdfPage.Size gives it; the page itself is not rendered: the image is a plain white PNG of the
 // requested pixel size.
