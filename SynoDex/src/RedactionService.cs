@@ -42,3 +42,4 @@ sealed record RedactionSource(string Path, byte[] Bytes, Size[] Sizes)
 }
 
 sealed record RedactionResult(byte[] Bytes, int FlattenedPages);
+internal sealed record RedactionArea(Guid Id,int Page,Rect Placement);
