@@ -22,7 +22,7 @@ sealed record RedactionSource(string Path, byte[] Bytes, Size[] Sizes)
     try
     {
       // With the password prompt aborted, an encrypted file opens as null and is refused below.
-      using var document = PdfSharp.Pdf.IO.PdfReader.Open(input, null!, PdfSharp.Pdf.IO.PdfDocumentOpenMode.Import, _ => _.Abort = true);
+      using var document = PdfSharp.Pdf.IO.PdfReader.Open(input, null!, PdfSharp.Pdf.IO.PdfDocumentOpenMode.Import, args => args.Abort = true);
       if (document is null || document.Internals.GetAllObjects().OfType<PdfSharp.Pdf.Security.PdfStandardSecurityHandler>().Any())
         throw new InvalidOperationException("This PDF is protected. Remove protection with the correct password first.");
       if (document.PageCount is < 1 or > 500) throw new InvalidOperationException("Choose a PDF with 1–500 pages.");
