@@ -1,17 +1,14 @@
 namespace SynoDex;
 
 /// <summary>
-/// Turns a verified payload into a prepared, not yet committed apply.
-/// Preparation stages the payload next to the install (same volume, so both
-/// atomic rename operations stay single renames and power loss leaves either
-/// the untouched old tree or a verified, integrity-marked new tree) and
-/// starts the pre-launched helper behind its readiness probe.
+/// Turns a downloaded installer into a prepared, not yet committed update.
+/// Preparation stages the installer beside the download and verifies its
+/// signature.
 /// </summary>
 internal interface IUpdateHandoff
 {
     /// <summary>
-    /// Stages the payload on the install volume and starts the helper, but nothing is applied until
-    /// Commit.
+    /// Stages and verifies the installer, but nothing is started until Commit.
     /// </summary>
     Task<IPreparedUpdate> PrepareAsync(
         DownloadedUpdate update,

@@ -1,16 +1,14 @@
 namespace SynoDex;
 
 /// <summary>
-/// Single source of truth for update-file trust: the production implementation
-/// wraps the embedded, pinned XML verifier (and on Windows also requires a
-/// trusted Authenticode signature), platform implementations wrap platform
-/// signing verification. Throws on anything that is not a valid signature from
-/// the pinned key.
+/// Single source of truth for update-file trust: the implementation requires a
+/// trusted Authenticode signature. Throws on anything that is not a valid
+/// signature.
 /// </summary>
 internal interface IUpdateSignatureVerifier
 {
     /// <summary>
-    /// Returns normally only for a valid signature from the pinned key; anything else throws.
+    /// Returns normally only for a valid, trusted signature; anything else throws.
     /// </summary>
     void Verify(string path);
 }
