@@ -2,26 +2,23 @@ namespace SynoDex;
 
 /// <summary>
 /// The kind of manual change one overlay represents. Every kind shares the
-/// same lifecycle: drawn, recorded as one undoable operation, persisted in
-/// a session sidecar, and baked into the PDF only at save.
+/// same lifecycle: drawn, recorded as one undoable operation, and baked into
+/// the PDF only at save.
 /// </summary>
 internal enum EditOverlayKind
 {
     /// <summary>
-    /// Free text block. The only kind with in-canvas editing in this slice.
+    /// Free text block.
     /// </summary>
     Text,
 
     /// <summary>
-    /// Image block. Bytes live in the image cache, keyed by <see
-    /// cref="EditOverlay.ImageId"/>, so the overlay itself stays small.
+    /// Image block. Its bytes are kept in <see cref="EditOverlay.ImageBytes"/>.
     /// </summary>
     Image,
 
     /// <summary>
-    /// Date block: its text is whatever the user's locale fills in, which
-    /// only the shell knows, so the core takes explicit content in every
-    /// overload.
+    /// Date block: it starts as today's date (yyyy-MM-dd) and is edited as text.
     /// </summary>
     Date,
 

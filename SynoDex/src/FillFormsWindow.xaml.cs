@@ -187,16 +187,16 @@ public partial class FillFormsWindow : Window
                 // The widget's top-left, top-right and bottom-left corners are mapped to 0..1 page
                 // fractions. Their differences give the control's axis vectors, which handles
                 // rotated pages.
-                Point left = PdfPagePlacement.FromPdfPoint(page, widget.Rectangle.X1, widget.Rectangle.Y2);
+                Point topLeft = PdfPagePlacement.FromPdfPoint(page, widget.Rectangle.X1, widget.Rectangle.Y2);
                 Point right = PdfPagePlacement.FromPdfPoint(page, widget.Rectangle.X2, widget.Rectangle.Y2);
                 Point down = PdfPagePlacement.FromPdfPoint(page, widget.Rectangle.X1, widget.Rectangle.Y1);
                 double pageWidth = PageCanvas.Width, pageHeight = PageCanvas.Height;
                 // Each axis vector is divided by the control size because the transform scales the
                 // control's own units. For example, a 100-wide control whose top edge spans 0.1 of
                 // an 800-px page gets an M11 of 0.1*800/100 = 0.8.
-                element.RenderTransform = new MatrixTransform((right.X - left.X) * pageWidth / element.Width, (right.Y - left.Y) * pageHeight / element.Width,
-                    (down.X - left.X) * pageWidth / element.Height, (down.Y - left.Y) * pageHeight / element.Height,
-                    left.X * pageWidth, left.Y * pageHeight);
+                element.RenderTransform = new MatrixTransform((right.X - topLeft.X) * pageWidth / element.Width, (right.Y - topLeft.Y) * pageHeight / element.Width,
+                    (down.X - topLeft.X) * pageWidth / element.Height, (down.Y - topLeft.Y) * pageHeight / element.Height,
+                    topLeft.X * pageWidth, topLeft.Y * pageHeight);
                 element.GotKeyboardFocus += delegate { FieldList.SelectedItem = field; FieldInfo.Text = field.Name + "\n" + field.Note; };
                 PageCanvas.Children.Add(element);
                 // With several widgets for one field, only the first control receives focus from

@@ -12,7 +12,7 @@ internal static class FormAppearance
     /// Invariant culture with at most four decimals keeps PDF operators free of culture decimal
     /// commas. For example, 12.345678 becomes "12.3457".
     /// </summary>
-    private static string N(double value) => value.ToString("0.####", CultureInfo.InvariantCulture);
+    private static string Number(double value) => value.ToString("0.####", CultureInfo.InvariantCulture);
 
     /// <summary>
     /// An explicit font size is clamped to 4..72. Otherwise the size comes from the box: a 20-high
@@ -28,9 +28,9 @@ internal static class FormAppearance
         StringBuilder commands = new();
         // The sequence is white fill, then a grey border inset by half the 0.5 line width, then a
         // clip 1 unit inside the box, so the text cannot draw over the border.
-        commands.Append($"/Tx BMC\nq\n1 1 1 rg 0 0 {N(width)} {N(height)} re f\n");
-        commands.Append($"0.6 G 0.5 w 0.25 0.25 {N(Math.Max(0, width - 0.5))} {N(Math.Max(0, height - 0.5))} re S\n");
-        commands.Append($"1 1 {N(Math.Max(0, width - 2))} {N(Math.Max(0, height - 2))} re W n\n0 g\n");
+        commands.Append($"/Tx BMC\nq\n1 1 1 rg 0 0 {Number(width)} {Number(height)} re f\n");
+        commands.Append($"0.6 G 0.5 w 0.25 0.25 {Number(Math.Max(0, width - 0.5))} {Number(Math.Max(0, height - 0.5))} re S\n");
+        commands.Append($"1 1 {Number(Math.Max(0, width - 2))} {Number(Math.Max(0, height - 2))} re W n\n0 g\n");
         double size = FontSize(field, widget);
         if (field.Kind == FormFieldKind.List)
         {
@@ -46,7 +46,7 @@ internal static class FormAppearance
             for (int index = first; index < Math.Min(field.Options.Count, first + visible); index++)
             {
                 double y = 2 + (index - first) * rowHeight;
-                if (index == selected) commands.Append($"0.8 0.9 1 rg 1 {N(height - y - rowHeight)} {N(width - 2)} {N(rowHeight)} re f 0 g\n");
+                if (index == selected) commands.Append($"0.8 0.9 1 rg 1 {Number(height - y - rowHeight)} {Number(width - 2)} {Number(rowHeight)} re f 0 g\n");
                 AppendText(commands, field.Options[index].Display, width, height, y, size, false, 0);
             }
         }
@@ -62,7 +62,7 @@ internal static class FormAppearance
         appearance.Elements.SetName("/Type", "/XObject");
         appearance.Elements.SetName("/Subtype", "/Form");
         appearance.Elements.SetInteger("/FormType", 1);
-        appearance.Elements["/BBox"] = new PdfLiteral($"[0 0 {N(width)} {N(height)}]");
+        appearance.Elements["/BBox"] = new PdfLiteral($"[0 0 {Number(width)} {Number(height)}]");
         appearance.Elements["/Resources"] = new PdfDictionary(pdf);
         appearance.CreateStream(Encoding.ASCII.GetBytes(commands.ToString()));
         pdf.Internals.AddObject(appearance);
@@ -83,20 +83,20 @@ internal static class FormAppearance
         // The text is converted to filled outline paths, so the appearance needs no font resource.
         // This is why /Resources stays empty.
         var geometry = text.BuildGeometry(new Point(2, y)).GetFlattenedPathGeometry(0.01, ToleranceType.Absolute);
-        string Point(Point point)
+        string Coordinates(Point point)
         {
             point = geometry.Transform?.Transform(point) ?? point;
             // WPF y grows downward and PDF y grows upward, so y is flipped against the box height.
-            return N(point.X) + " " + N(height - point.Y);
+            return Number(point.X) + " " + Number(height - point.Y);
         }
         foreach (var figure in geometry.Figures)
         {
-            commands.Append(Point(figure.StartPoint)).Append(" m\n");
+            commands.Append(Coordinates(figure.StartPoint)).Append(" m\n");
             // Flattening leaves only line segments. Other segment types are not emitted.
             foreach (var segment in figure.Segments)
                 if (segment is System.Windows.Media.PolyLineSegment poly)
-                    foreach (var point in poly.Points) commands.Append(Point(point)).Append(" l\n");
-                else if (segment is System.Windows.Media.LineSegment line) commands.Append(Point(line.Point)).Append(" l\n");
+                    foreach (var point in poly.Points) commands.Append(Coordinates(point)).Append(" l\n");
+                else if (segment is System.Windows.Media.LineSegment line) commands.Append(Coordinates(line.Point)).Append(" l\n");
             if (figure.IsClosed) commands.Append("h\n");
         }
         commands.Append(geometry.FillRule == System.Windows.Media.FillRule.EvenOdd ? "f*\n" : "f\n");

@@ -146,7 +146,7 @@ internal static class AcroFormReader
         // Takes the font size from the default appearance string, e.g. "/Helv 12 Tf 0 g" gives 12;
         // with no match the size stays 0.
         var daMatch = Regex.Match(Text(Inherited(node, "/DA") ?? Resolve(form.Elements["/DA"])), @"/[^\s]+\s+([\d.]+)\s+Tf");
-        _ = double.TryParse(daMatch.Groups[1].Value, NumberStyles.Float, CultureInfo.InvariantCulture, out var font);
+        _ = double.TryParse(daMatch.Groups[1].Value, NumberStyles.Float, CultureInfo.InvariantCulture, out var fontSize);
         FormFieldModel field = new()
         {
             Dictionary = node,
@@ -156,12 +156,12 @@ internal static class AcroFormReader
             ReadOnly = (flags & 1) != 0,
             Multiline = (flags & 4096) != 0,
             MaxLength = Math.Max(0, Integer(Inherited(node, "/MaxLen"))),
-            FontSize = font,
+            FontSize = fontSize,
             Alignment = Integer(Inherited(node, "/Q") ?? Resolve(form.Elements["/Q"])),
             Value = Text(Inherited(node, "/V"))
         };
-        // Text flags 8192, 1048576, 16777216 and 33554432 (file select, no spell check, comb, rich
-        // text) and choice flag 2097152 (commit on change) are not handled, so such fields become
+        // Text flags 8192, 1048576, 16777216 and 33554432 (password, file select, comb, rich text)
+        // and choice flag 2097152 (multiple selection) are not handled, so such fields become
         // read-only.
         if (kind is FormFieldKind.Signature or FormFieldKind.Unsupported || (kind == FormFieldKind.Text && (flags & (8192 | 1048576 | 16777216 | 33554432)) != 0) || (kind is FormFieldKind.Combo or FormFieldKind.List && (flags & 2097152) != 0))
         {
@@ -195,7 +195,7 @@ internal static class AcroFormReader
             // Widgets not listed in any page's /Annots are skipped and so never count toward
             // saving.
             if (!widgetPages.TryGetValue(widget, out var page)) continue;
-            var flagsWidget = Integer(widget.Elements["/F"]);
+            var widgetFlags = Integer(widget.Elements["/F"]);
             var rotation = Integer(Dict(widget.Elements["/MK"])?.Elements["/R"]) % 360;
             var rectangle = widget.Elements.GetRectangle("/Rect");
             // Zero or inverted rectangles are dropped, since they cannot be placed or drawn.
@@ -207,7 +207,7 @@ internal static class AcroFormReader
                 Page = page,
                 Rectangle = rectangle,
                 Placement = placement,
-                Visible = (flagsWidget & (1 | 2 | 32)) == 0 && placement.IntersectsWith(new Rect(0, 0, 1, 1))
+                Visible = (widgetFlags & (1 | 2 | 32)) == 0 && placement.IntersectsWith(new Rect(0, 0, 1, 1))
             };
             if (kind is FormFieldKind.Checkbox or FormFieldKind.Radio)
             {

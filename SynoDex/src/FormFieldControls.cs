@@ -73,7 +73,7 @@ internal static class FormFieldControls
             mark.ToolTip = field.Name + " — " + widget.OnState;
             // Checkbox and radio controls return early inside this border, so the shared tooltip,
             // colours and border below never apply to them.
-            Border checkboxBorder = new()
+            Border markBorder = new()
             {
                 Background = Brushes.White,
                 BorderBrush = Brushes.DarkGoldenrod,
@@ -83,8 +83,8 @@ internal static class FormFieldControls
             // Scales the fixed-size mark uniformly to fill the widget rectangle.
             Viewbox shell = new() { Stretch = Stretch.Uniform };
             shell.Child = mark;
-            checkboxBorder.Child = shell;
-            return checkboxBorder;
+            markBorder.Child = shell;
+            return markBorder;
         }
         else if (field.Kind is FormFieldKind.Combo or FormFieldKind.List)
         {
@@ -136,8 +136,8 @@ internal static class FormFieldControls
         return control;
     }
 
-    // True exactly when the widget's on-state is selected; writing it back
-    // returns the radio widget to the field's on-state.
+    // True exactly when the widget's on-state is selected; checking it writes
+    // this widget's on-state into the field value.
     private sealed class RadioStateConverter : IValueConverter
     {
         public object Convert(object value, Type targetType, object parameter, System.Globalization.CultureInfo culture) =>

@@ -4,8 +4,6 @@ using PdfSharp.Pdf;
 
 namespace SynoDex;
 
-// A field as presented to the user: checkbox and radio widgets sharing a name
-// form one logical field (AcroForm §12.7.4.2), addressed and edited as one.
 internal sealed record FormOption(string Export, string Display);
 
 internal sealed class FormWidget
@@ -22,6 +20,8 @@ internal sealed class FormWidget
     internal bool Visible { get; init; } = true;
 }
 
+// A field as presented to the user: checkbox and radio widgets sharing a name
+// form one logical field (PDF §12.7.4.2), addressed and edited as one.
 internal sealed class FormFieldModel : INotifyPropertyChanged
 {
     internal required PdfDictionary Dictionary { get; init; }

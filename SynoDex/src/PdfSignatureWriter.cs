@@ -86,7 +86,7 @@ internal static class PdfSignatureWriter
         var pages = Enumerable.Range(0, document.PageCount).Select(i =>
         {
             var value = document.Pages[i];
-            return (value.MediaBox, value.HasCropBox, value.HasCropBox ? value.CropBox : null, value.Rotate);
+            return (value.MediaBox, value.HasCropBox, CropBox: value.HasCropBox ? value.CropBox : null, value.Rotate);
         }).ToArray();
         bool created = false;
 
@@ -114,7 +114,7 @@ internal static class PdfSignatureWriter
                 {
                     var p = saved.Pages[i];
                     if (p.MediaBox != pages[i].MediaBox || p.HasCropBox != pages[i].HasCropBox ||
-                        (p.HasCropBox && p.CropBox != pages[i].Item3) ||
+                        (p.HasCropBox && p.CropBox != pages[i].CropBox) ||
                         p.Rotate != pages[i].Rotate)
                         throw new InvalidDataException("The saved PDF page failed validation.");
                     _ = p.Contents.Elements.Count;
@@ -123,7 +123,7 @@ internal static class PdfSignatureWriter
 
             // File.Replace swaps the complete validated file in one operation.
             if (existing)
-                File.Replace(temp, destination, (string?)null);
+                File.Replace(temp, destination, null);
             else
                 File.Move(temp, destination);
             created = false;

@@ -134,7 +134,7 @@ public partial class SignWindow : Window
         {
         }
         catch (InvalidOperationException signingRestriction)
-            when (signingRestriction.Message == "This PDF is password protected or does not authorize modification. Sign PDF cannot sign it. Ask the document owner for an unlocked copy that permits signing.")
+            when (signingRestriction.Message == PdfSignatureWriter.ProtectedMessage)
         {
             if (!cancellation.IsCancellationRequested && !closed)
             {
@@ -507,9 +507,9 @@ public partial class SignWindow : Window
         if (!validPng && !validJpeg)
             throw new InvalidDataException("Only genuine PNG and JPEG images are supported.");
 
-        using var header = new MemoryStream(bytes, writable: false);
+        using var stream = new MemoryStream(bytes, writable: false);
         var decoder = BitmapDecoder.Create(
-            header,
+            stream,
             BitmapCreateOptions.PreservePixelFormat,
             BitmapCacheOption.Default);
         // Animated or multi-frame images are refused because only one frame can be placed.
@@ -530,7 +530,7 @@ public partial class SignWindow : Window
 
         var aspect = sourceHeight / (double)sourceWidth;
         // Rewind the stream, because creating the decoder above may have advanced it.
-        header.Position = 0;
+        stream.Position = 0;
         var image = new BitmapImage();
         image.BeginInit();
         // OnLoad decodes the whole image during EndInit, so the stream can be disposed when this
@@ -542,7 +542,7 @@ public partial class SignWindow : Window
             image.DecodePixelHeight = 1024;
         else
             image.DecodePixelWidth = 1024;
-        image.StreamSource = header;
+        image.StreamSource = stream;
         image.EndInit();
         image.Freeze();
         return (image, aspect);
@@ -551,26 +551,26 @@ public partial class SignWindow : Window
     internal void PlaceSignature(double centerX, double centerY)
     {
         if (previewPage < 0 || signatureBytes is null) return;
-        var height = SizeSlider.Value / 100;
+        var width = SizeSlider.Value / 100;
         // Height is a fraction of the page height and width is a fraction of the page width, so
         // the canvas ratio converts between them. For example, 25% on an 800×1000 canvas with
         // aspect 0.5 gives 0.25 × 0.8 × 0.5 = 0.1.
-        var width = height * PageCanvas.Width / PageCanvas.Height * signatureAspect;
-        if (width > .95)
+        var height = width * PageCanvas.Width / PageCanvas.Height * signatureAspect;
+        if (height > .95)
         {
             // Shrink both sides by the same factor so the image keeps its proportions once the
-            // width is capped at 95% of the page.
-            height *= .95 / width;
-            width = .95;
+            // height is capped at 95% of the page.
+            width *= .95 / height;
+            height = .95;
         }
         // Keep the new rectangle inside the unit page square so it never hangs off an edge;
         // Math.Clamp requires its minimum not to exceed its maximum, which the .95 cap above keeps
         // true.
         placement = new Rect(
-            Math.Clamp(centerX - height / 2, 0, 1 - height),
-            Math.Clamp(centerY - width / 2, 0, 1 - width),
-            height,
-            width);
+            Math.Clamp(centerX - width / 2, 0, 1 - width),
+            Math.Clamp(centerY - height / 2, 0, 1 - height),
+            width,
+            height);
         ShowPlacement();
     }
 
