@@ -35,7 +35,7 @@ internal static class ExcelWorkbookWriter
 
     internal static void Save(PdfExcelSource source, TableExtraction extraction, string path, CancellationToken cancellation = default)
     {
-        if (extraction.Tables.Count == 0) throw new InvalidOperationException("No structured table data was detected in this PDF. Try another page, or run OCR first if scanned.");
+        if (extraction.Tables.Count == 0) throw new InvalidOperationException(PdfTableExtractor.NoTableMessage);
         if (!Path.GetExtension(path).Equals(".xlsx", StringComparison.OrdinalIgnoreCase) || Path.GetFullPath(path).Equals(source.Path, StringComparison.OrdinalIgnoreCase)) throw new InvalidOperationException("Save as a separate .xlsx workbook.");
         source.VerifySource(); cancellation.ThrowIfCancellationRequested();
         string directory = Path.GetDirectoryName(Path.GetFullPath(path))!, temp = Path.Combine(directory, ".synodex-excel-" + Guid.NewGuid().ToString("N") + ".xlsx");
@@ -50,14 +50,14 @@ internal static class ExcelWorkbookWriter
                 {
                     cancellation.ThrowIfCancellationRequested(); WorksheetPart worksheet = workbook.AddNewPart<WorksheetPart>();
                     SheetView view = new(new Pane { VerticalSplit = 1, TopLeftCell = "A2", ActivePane = PaneValues.BottomLeft, State = PaneStateValues.Frozen }) { WorkbookViewId = 0 };
-                    Columns columns = new(); int width = table.Rows[0].Length;
-                    for (int c = 0; c < width; c++) columns.Append(new Column { Min = (uint)c + 1, Max = (uint)c + 1, Width = Math.Clamp(table.Rows.Max(r => r[c].Length) + 3, 12, 48), CustomWidth = true });
+                    Columns columns = new(); int columnCount = table.Rows[0].Length;
+                    for (int c = 0; c < columnCount; c++) columns.Append(new Column { Min = (uint)c + 1, Max = (uint)c + 1, Width = Math.Clamp(table.Rows.Max(r => r[c].Length) + 3, 12, 48), CustomWidth = true });
                     SheetData data = new();
                     worksheet.Worksheet = new Worksheet(new SheetViews(view), columns, data);
                     for (int r = 0; r < table.Rows.Count; r++)
                     {
                         cancellation.ThrowIfCancellationRequested(); Row row = new() { RowIndex = (uint)r + 1 };
-                        for (int c = 0; c < width; c++)
+                        for (int c = 0; c < columnCount; c++)
                         {
                             string raw = table.Rows[r][c]; if (raw.Length > 32767 || !ValidXml(raw)) throw new InvalidOperationException("A cell contains unsupported text. No workbook was saved.");
                             (string text, uint style, bool numeric) = Value(raw); if (r == 0 && !numeric) (text, style, numeric) = (raw, 1u, false);
@@ -67,7 +67,7 @@ internal static class ExcelWorkbookWriter
                         }
                         data.Append(row);
                     }
-                    worksheet.Worksheet.Append(new AutoFilter { Reference = "A1:" + ColumnName(width) + table.Rows.Count });
+                    worksheet.Worksheet.Append(new AutoFilter { Reference = "A1:" + ColumnName(columnCount) + table.Rows.Count });
                     worksheet.Worksheet.Save();
                     sheets.Append(new Sheet { Id = workbook.GetIdOfPart(worksheet), SheetId = (uint)(sheets.ChildElements.Count + 1), Name = SheetName(table.Name, names) });
                 }

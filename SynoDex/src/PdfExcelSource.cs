@@ -34,9 +34,8 @@ internal sealed record PdfExcelSource(string Path, byte[] Bytes, int PageCount)
             // way.
             if (document is null || document.Internals.GetAllObjects().OfType<PdfStandardSecurityHandler>().Any())
                 throw new InvalidOperationException("This PDF is protected. Use Protect PDF with the correct password to remove protection first.");
-            int count = document.PageCount;
             // Both files with no pages and files with more than 500 pages are refused.
-            if (count is < 1 or > 500) throw new InvalidOperationException("Choose a PDF with 1–500 pages.");
+            if (document.PageCount is < 1 or > 500) throw new InvalidOperationException("Choose a PDF with 1–500 pages.");
             return new(System.IO.Path.GetFullPath(path), bytes, document.PageCount);
         }
         catch (PdfReaderException) { throw new InvalidOperationException("This PDF cannot be read. It may be damaged, protected or unsupported."); }

@@ -24,7 +24,7 @@ sealed record PdfPowerPointSource(string Path, byte[] Bytes, Size[] Sizes)
     {
       using var input = new MemoryStream(bytes);
       using var document = PdfSharp.Pdf.IO.PdfReader.Open(input, null!,
-        PdfSharp.Pdf.IO.PdfDocumentOpenMode.Import, _ => _.Abort = true);
+        PdfSharp.Pdf.IO.PdfDocumentOpenMode.Import, args => args.Abort = true);
       if (document is null || document.Internals.GetAllObjects().OfType<PdfSharp.Pdf.Security.PdfStandardSecurityHandler>().Any())
         throw new InvalidOperationException("This PDF is protected. Use Protect PDF with the correct password to remove protection first.");
       if (document.PageCount is < 1 or > 500) throw new InvalidOperationException("Choose a PDF with 1–500 pages.");

@@ -65,7 +65,7 @@ static class PdfProtectionService
     static PdfSharp.Pdf.PdfDocument Open(byte[] bytes, string password, PdfSharp.Pdf.IO.PdfDocumentOpenMode mode)
     {
         using var input = new MemoryStream(bytes);
-        return PdfSharp.Pdf.IO.PdfReader.Open(input, password, mode, _ => _.Abort = true);
+        return PdfSharp.Pdf.IO.PdfReader.Open(input, password, mode, args => args.Abort = true);
     }
     /// <summary>
     /// Decrypts the file to plain bytes; a protected file needs a password that opens it with full

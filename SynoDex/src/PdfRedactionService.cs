@@ -15,21 +15,21 @@ internal static class PdfRedactionService
     private static HashSet<PdfItem> Graph(PdfPage page, out bool unsafeGraph)
     {
         var unsafeValue = page.Elements.ContainsKey("/Annots"); var seen = new HashSet<PdfItem>(ReferenceEqualityComparer.Instance);
-        static void r(PdfItem? item, int depth, ref bool u, HashSet<PdfItem> seen)
+        static void Visit(PdfItem? item, int depth, ref bool isUnsafe, HashSet<PdfItem> seen)
         {
             item = AcroFormReader.Resolve(item); if (item is null || !seen.Add(item)) return;
             if (depth > 100 || seen.Count > 100000) throw new InvalidOperationException("PDF object nesting is too complex for safe redaction.");
             if (item is PdfDictionary d)
             {
-                if (new[] { "Page", "Pages", "Catalog", "Annot", "Metadata", "Filespec", "EmbeddedFile", "StructElem", "OCG", "OCMD" }.Contains(AcroFormReader.Text(d.Elements["/Type"]))) u = true;
+                if (new[] { "Page", "Pages", "Catalog", "Annot", "Metadata", "Filespec", "EmbeddedFile", "StructElem", "OCG", "OCMD" }.Contains(AcroFormReader.Text(d.Elements["/Type"]))) isUnsafe = true;
                 foreach (var key in d.Elements.Keys)
                 {
-                    if (new[] { "/Parent", "/P", "/A", "/AA", "/AF", "/Metadata", "/PieceInfo", "/FT" }.Contains(key)) u = true;
-                    r(d.Elements[key], depth + 1, ref u, seen);
+                    if (new[] { "/Parent", "/P", "/A", "/AA", "/AF", "/Metadata", "/PieceInfo", "/FT" }.Contains(key)) isUnsafe = true;
+                    Visit(d.Elements[key], depth + 1, ref isUnsafe, seen);
                 }
             }
-            else if (item is PdfArray a) foreach (var value in a.Elements) r(value, depth + 1, ref u, seen);
-        } r(page.Elements["/Contents"], 0, ref unsafeValue, seen); r(page.Resources, 0, ref unsafeValue, seen); r(page.Elements["/Annots"], 0, ref unsafeValue, seen);
+            else if (item is PdfArray a) foreach (var value in a.Elements) Visit(value, depth + 1, ref isUnsafe, seen);
+        } Visit(page.Elements["/Contents"], 0, ref unsafeValue, seen); Visit(page.Resources, 0, ref unsafeValue, seen); Visit(page.Elements["/Annots"], 0, ref unsafeValue, seen);
         seen.RemoveWhere(item => item is not PdfDictionary and not PdfArray);
         unsafeGraph = unsafeValue; return seen;
     }

@@ -171,10 +171,10 @@ internal static class PdfTableExtractor
         {
             // Each cut sits midway between column c's furthest right edge and column c+1's nearest
             // left edge. Edges at 100 and 120 give a cut at 110. A gap under 5 rejects the block.
-            var leftmost = complete.Max(l => l.Cells[c].Right);
-            var rightmost = complete.Min(l => l.Cells[c + 1].Left);
-            if (rightmost - leftmost < 5) return;
-            cuts[c] = (leftmost + rightmost) / 2;
+            var columnRight = complete.Max(l => l.Cells[c].Right);
+            var nextColumnLeft = complete.Min(l => l.Cells[c + 1].Left);
+            if (nextColumnLeft - columnRight < 5) return;
+            cuts[c] = (columnRight + nextColumnLeft) / 2;
         }
         // An inner gap far wider than the others means two tables stand side by side;
         // each half is handled as a block of its own.

@@ -25,7 +25,7 @@ public partial class RedactPdfWindow : Window
     private bool busy;
     private string? outputPath;
     private RedactionResult? result;
-    private CancellationTokenSource? recognizing;
+    private CancellationTokenSource? applying;
     private CancellationTokenSource? previewLoading;
     private bool closed;
     private int currentViewerPage;
@@ -49,9 +49,9 @@ public partial class RedactPdfWindow : Window
         SourceInitialized += (_, _) =>
         {
             // The preview window is rendered in software only.
-            var source = System.Windows.Interop.HwndSource.FromHwnd(new System.Windows.Interop.WindowInteropHelper(this).Handle);
-            if (source is not null)
-                source.CompositionTarget.RenderMode = System.Windows.Interop.RenderMode.SoftwareOnly;
+            var hwndSource = System.Windows.Interop.HwndSource.FromHwnd(new System.Windows.Interop.WindowInteropHelper(this).Handle);
+            if (hwndSource is not null)
+                hwndSource.CompositionTarget.RenderMode = System.Windows.Interop.RenderMode.SoftwareOnly;
         };
         Closing += OnClosing;
     }
@@ -74,7 +74,7 @@ public partial class RedactPdfWindow : Window
         ConvertButton.IsEnabled = !value && result is not null;
         // Cancel depends only on whether an apply is running, not on the busy flag, so that it
         // stays enabled while processing.
-        CancelButton.IsEnabled = recognizing is not null;
+        CancelButton.IsEnabled = applying is not null;
         SourceButton.IsEnabled = !value && source is not null;
         ResultButton.IsEnabled = !value && outputPath is not null;
         Progress.Visibility = value ? Visibility.Visible : Visibility.Collapsed;
@@ -366,7 +366,7 @@ public partial class RedactPdfWindow : Window
             var size = default(Size);
             if (image is not null)
             {
-                // Reads the page size from a separate copy of the bytes on a worker thread, so the
+                // Reads the page size from a stream over the loaded bytes on a worker thread, so the
                 // UI thread is not blocked while the PDF is parsed.
                 size = await Task.Run(() =>
                 {
@@ -494,7 +494,7 @@ public partial class RedactPdfWindow : Window
         result = null;
         outputPath = null;
         using var cancellation = new CancellationTokenSource();
-        recognizing = cancellation;
+        applying = cancellation;
         Busy(true);
         try
         {
@@ -506,7 +506,7 @@ public partial class RedactPdfWindow : Window
         }
         finally
         {
-            recognizing = null;
+            applying = null;
             Busy(false);
         }
     }
@@ -537,7 +537,7 @@ public partial class RedactPdfWindow : Window
 
     private void CancelOperation(object sender, RoutedEventArgs e)
     {
-        recognizing?.Cancel();
+        applying?.Cancel();
     }
 
     private async void ExportResult(object sender, RoutedEventArgs e)
