@@ -32,12 +32,12 @@ internal static class AiModelSetup
    await Download(client,"https://huggingface.co/Qwen/Qwen2.5-1.5B-Instruct-GGUF/resolve/91cad51170dc346986eccefdc2dd33a9da36ead9/qwen2.5-1.5b-instruct-q4_k_m.gguf",model,1_117_320_736,ModelHash,progress,token);
    // Single throws if the archive holds no llama-server.exe or more than one, instead of picking
    // one at random.
-   string extract=Path.Combine(stage,"runtime");ZipFile.ExtractToDirectory(zip,extract);string server=Directory.GetFiles(extract,"llama-server.exe",SearchOption.AllDirectories).Single(),actual=Path.GetDirectoryName(server)!;
+   string extract=Path.Combine(stage,"runtime");ZipFile.ExtractToDirectory(zip,extract);string server=Directory.GetFiles(extract,"llama-server.exe",SearchOption.AllDirectories).Single(),serverFolder=Path.GetDirectoryName(server)!;
    var modelLicense=await client.GetStringAsync("https://huggingface.co/Qwen/Qwen2.5-1.5B-Instruct-GGUF/raw/91cad51170dc346986eccefdc2dd33a9da36ead9/LICENSE",token);await File.WriteAllTextAsync(Path.Combine(stage,"MODEL-LICENSE.txt"),modelLicense,token);
    var runtimeLicense=await client.GetStringAsync("https://raw.githubusercontent.com/ggml-org/llama.cpp/b10809/LICENSE",token);await File.WriteAllTextAsync(Path.Combine(stage,"RUNTIME-LICENSE.txt"),runtimeLicense,token);
    // The last cancellation check comes before files are copied into the root; the marker file is
    // written after them.
-   token.ThrowIfCancellationRequested();Directory.CreateDirectory(Path.Combine(Root,"runtime"));foreach(string file in Directory.GetFiles(actual,"*",SearchOption.AllDirectories)){string target=Path.Combine(Root,"runtime",Path.GetRelativePath(actual,file));Directory.CreateDirectory(Path.GetDirectoryName(target)!);File.Copy(file,target,true);}File.Move(model,Model,true);File.Copy(Path.Combine(stage,"MODEL-LICENSE.txt"),Path.Combine(Root,"MODEL-LICENSE.txt"),true);File.Copy(Path.Combine(stage,"RUNTIME-LICENSE.txt"),Path.Combine(Root,"RUNTIME-LICENSE.txt"),true);
+   token.ThrowIfCancellationRequested();Directory.CreateDirectory(Path.Combine(Root,"runtime"));foreach(string file in Directory.GetFiles(serverFolder,"*",SearchOption.AllDirectories)){string target=Path.Combine(Root,"runtime",Path.GetRelativePath(serverFolder,file));Directory.CreateDirectory(Path.GetDirectoryName(target)!);File.Copy(file,target,true);}File.Move(model,Model,true);File.Copy(Path.Combine(stage,"MODEL-LICENSE.txt"),Path.Combine(Root,"MODEL-LICENSE.txt"),true);File.Copy(Path.Combine(stage,"RUNTIME-LICENSE.txt"),Path.Combine(Root,"RUNTIME-LICENSE.txt"),true);
    await File.WriteAllTextAsync(Path.Combine(Root,"installed.txt"),"Qwen2.5-1.5B-Instruct Q4_K_M "+ModelVersion+"\nllama.cpp "+RuntimeVersion,token);progress.Report("Local AI is ready. No internet connection is needed to ask this PDF.");
   }finally{if(Directory.Exists(stage))Directory.Delete(stage,true);}
  }

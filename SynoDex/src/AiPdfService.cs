@@ -64,7 +64,7 @@ internal static class AiPdfService
         // Refuses up front when the file no longer matches the loaded document.
         document.Source.VerifySource();
         if (document.Chunks.Length == 0)
-            return new("This PDF does not contain searchable text. Run OCR PDF first.", []);
+            return new(AiDocument.NoText, []);
         if (question.Length > 1_000)
             throw new InvalidOperationException("Keep your question under 1,000 characters.");
 
@@ -115,7 +115,7 @@ internal static class AiPdfService
                         "Task: " + mode + ". Select at most 3 most important items.", selected, token), selected);
                     // Reduction chunks carry ids "r" plus their index in the group, so the index
                     // parsed back maps each chosen quote to its original evidence and keeps its
-                    // page; a quote such as "r7" resolves to group[7].
+                    // page; an id such as "r7" resolves to group[7].
                     next.AddRange(chosen.Select(p => group[int.Parse(p.ChunkId[1..])] with { Quote = p.Quote }));
                 }
                 // When a round fails to shrink the set, it is cut to five so the loop always ends.

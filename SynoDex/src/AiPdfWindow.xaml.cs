@@ -5,7 +5,7 @@ namespace SynoDex
     {
         PdfPowerPointSource? source; bool busy; AiDocument? document; LocalAiProvider? provider;
         readonly Func<byte[], int, CancellationToken, Task<BitmapSource?>> renderPreview;
-        CancellationTokenSource? converting, previewLoading; bool closed; int previewPage;
+        CancellationTokenSource? operation, previewLoading; bool closed; int previewPage;
         internal PdfPowerPointSource? Source => source;
         public AiPdfWindow() : this(null) { }
         static readonly double[] ZoomSteps = { .5, .75, 1, 1.25, 1.5, 2 }; string zoomMode = "FitPage"; double zoom = 1; Size pageSize; bool updatingZoom;
@@ -14,13 +14,13 @@ namespace SynoDex
             renderPreview = renderer ?? ((bytes, page, token) => IsolatedPdfPreview.RenderAsync(bytes, page, token));
             InitializeComponent(); Busy(false);
             // Forces software rendering for this window's surface.
-            SourceInitialized += (_, _) => { var source = HwndSource.FromHwnd(new WindowInteropHelper(this).Handle); if (source != null) source.CompositionTarget.RenderMode = System.Windows.Interop.RenderMode.SoftwareOnly; };
+            SourceInitialized += (_, _) => { var hwndSource = HwndSource.FromHwnd(new WindowInteropHelper(this).Handle); if (hwndSource != null) hwndSource.CompositionTarget.RenderMode = System.Windows.Interop.RenderMode.SoftwareOnly; };
             // Closing is refused while a request runs, because teardown in Closed would dispose
             // the provider under a running call.
             Closing += (_, e) => { if (busy) { e.Cancel = true; StatusText.Text = "Cancel or wait for local AI to finish before closing."; } };
             // Cancels background work and releases the provider, image and history so nothing
             // keeps the document alive after the window is gone.
-            Closed += (_, _) => { closed = true; previewLoading?.Cancel(); converting?.Cancel(); if (provider != null) _ = provider.DisposeAsync(); PageImage.Source = null; source = null; document = null; HistoryPanel.Children.Clear(); };
+            Closed += (_, _) => { closed = true; previewLoading?.Cancel(); operation?.Cancel(); if (provider != null) _ = provider.DisposeAsync(); PageImage.Source = null; source = null; document = null; HistoryPanel.Children.Clear(); };
         }
         void Busy(bool value)
         {
@@ -30,8 +30,8 @@ namespace SynoDex
             AskButton.IsEnabled = SummaryButton.IsEnabled = !value && document?.Chunks.Length > 0; QuestionBox.IsEnabled = SummaryMode.IsEnabled = !value; SetupButton.IsEnabled = !value;
             SetupButton.Content = AiModelSetup.Available ? "Reinstall AI Model…" : "Download AI Model…";
             SourceButton.IsEnabled = !value && source != null; Progress.Visibility = value ? Visibility.Visible : Visibility.Collapsed;
-            // Cancel is only enabled when a cancelable operation is tracked in converting.
-            CancelButton.IsEnabled = value && converting != null; UpdatePageButtons(); UpdateZoom();
+            // Cancel is only enabled when a cancelable operation is tracked in operation.
+            CancelButton.IsEnabled = value && operation != null; UpdatePageButtons(); UpdateZoom();
         }
         internal void SetZoom(double value)
         {
@@ -90,7 +90,7 @@ namespace SynoDex
             // is dropped unless this call is still current and the same PDF is loaded. Page size
             // is in points (1/72 inch) and is scaled to WPF units (1/96 inch), so a 612 x 792
             // point page becomes 816 x 1056.
-            try { var image = await renderPreview(selected.Bytes, index, loading.Token); Size size = default; if (image != null) size = await Task.Run(() => { using var input = new MemoryStream(selected.Bytes); using var document = PdfReader.Open(input, PdfDocumentOpenMode.Import); var points = PdfPagePlacement.GetDisplaySize(document.Pages[index]); return new Size(points.Width * 96 / 72, points.Height * 96 / 72); }, loading.Token); if (closed || loading.IsCancellationRequested || !ReferenceEquals(source, selected)) return; PageImage.Source = image; pageSize = size; UpdateZoom(); PreviewScroll.ScrollToHome(); PreviewMessage.Text = "Preview unavailable for this PDF."; PreviewMessage.Visibility = image == null ? Visibility.Visible : Visibility.Collapsed; }
+            try { var image = await renderPreview(selected.Bytes, index, loading.Token); Size size = default; if (image != null) size = await Task.Run(() => { using var input = new MemoryStream(selected.Bytes); using var pdf = PdfReader.Open(input, PdfDocumentOpenMode.Import); var points = PdfPagePlacement.GetDisplaySize(pdf.Pages[index]); return new Size(points.Width * 96 / 72, points.Height * 96 / 72); }, loading.Token); if (closed || loading.IsCancellationRequested || !ReferenceEquals(source, selected)) return; PageImage.Source = image; pageSize = size; UpdateZoom(); PreviewScroll.ScrollToHome(); PreviewMessage.Text = "Preview unavailable for this PDF."; PreviewMessage.Visibility = image == null ? Visibility.Visible : Visibility.Collapsed; }
             catch (OperationCanceledException) { }
             catch { if (!closed && !loading.IsCancellationRequested) { PreviewMessage.Text = "Preview unavailable for this PDF."; PreviewMessage.Visibility = Visibility.Visible; } }
             finally { if (ReferenceEquals(previewLoading, loading)) previewLoading = null; loading.Dispose(); }
@@ -105,17 +105,17 @@ namespace SynoDex
             // The provider is tied to the old document, so it is released before the new one is
             // read.
             if (provider != null) { await provider.DisposeAsync(); provider = null; }
-            using var cancellation = new CancellationTokenSource(); converting = cancellation; Busy(true); FileText.Text = Path.GetFileName(path); InfoText.Text = ""; StatusText.Text = "Reading searchable text…";
+            using var cancellation = new CancellationTokenSource(); operation = cancellation; Busy(true); FileText.Text = Path.GetFileName(path); InfoText.Text = ""; StatusText.Text = "Reading searchable text…";
             try
             {
                 document = await Task.Run(() => AiDocument.Load(path, cancellation.Token));
                 source = document.Source; InfoText.Text = $"{source.PageCount} pages · {document.Chunks.Length} text sections";
                 PreviewHint.Text = document.NoTextPages.Length > 0 ? $"{document.NoTextPages.Length} page(s) have no searchable text. Run OCR PDF to include them." : "Select a source page below an answer to verify it.";
-                StatusText.Text = document.Chunks.Length == 0 ? "This PDF does not contain searchable text. Run OCR PDF first." : AiModelSetup.Available ? "Ready. Local AI questions do not use PDF operation credits." : "Download the local AI model before asking a question.";
+                StatusText.Text = document.Chunks.Length == 0 ? AiDocument.NoText : AiModelSetup.Available ? "Ready. Local AI questions do not use PDF operation credits." : "Download the local AI model before asking a question.";
             }
             catch (OperationCanceledException) { StatusText.Text = "Reading canceled."; }
             catch (Exception ex) { StatusText.Text = Friendly(ex); }
-            finally { converting = null; Busy(false); }
+            finally { operation = null; Busy(false); }
             // The preview is started after Busy(false) so page buttons reflect the loaded
             // document.
             if (source != null && !closed) await ShowPageAsync(0);
@@ -130,13 +130,13 @@ namespace SynoDex
             if (busy || document is null) return null;
             // A null mode means a free question, which needs text; summary modes run without one.
             if (mode is null && string.IsNullOrWhiteSpace(question)) { StatusText.Text = "Enter a question about this PDF."; return null; }
-            using var cancellation = new CancellationTokenSource(); converting = cancellation; Busy(true); StatusText.Text = "Thinking locally…"; var selected = document;
+            using var cancellation = new CancellationTokenSource(); operation = cancellation; Busy(true); StatusText.Text = "Thinking locally…"; var selected = document;
             try
             {
                 provider ??= new LocalAiProvider();
                 // Progress reports are posted back on the UI thread and may arrive late; they only
                 // update the status while this request still owns the cancel token.
-                var progress = new Progress<string>(s => { if (ReferenceEquals(converting, cancellation)) StatusText.Text = s; });
+                var progress = new Progress<string>(s => { if (ReferenceEquals(operation, cancellation)) StatusText.Text = s; });
                 var answer = await AiPdfService.AnswerAsync(selected, question, mode, provider, progress, cancellation.Token);
                 // A PDF opened while the answer was running, or a closed window, means the answer
                 // belongs to another document and is discarded.
@@ -146,7 +146,7 @@ namespace SynoDex
                 var sources = new WrapPanel { Margin = new Thickness(0, 6, 0, 12) };
                 // Sources can cite the same page more than once; one button per page. Pages are
                 // 1-based in sources and 0-based for the preview, hence the minus one.
-                foreach (var page in answer.Sources.Select(s => s.Page).Distinct()) { var pageNumber = page; var pageButton = new Button { Content = $"Page {page}", Padding = new Thickness(8, 4, 8, 4) }; pageButton.Click += async (_, _) => { if (!busy) await ShowPageAsync(pageNumber - 1); }; sources.Children.Add(pageButton); }
+                foreach (var page in answer.Sources.Select(s => s.Page).Distinct()) { var pageButton = new Button { Content = $"Page {page}", Padding = new Thickness(8, 4, 8, 4) }; pageButton.Click += async (_, _) => { if (!busy) await ShowPageAsync(page - 1); }; sources.Children.Add(pageButton); }
                 HistoryPanel.Children.Add(sources);
                 while (HistoryPanel.Children.Count > 60) HistoryPanel.Children.RemoveAt(0);
                 StatusText.Text = "Answer ready. Verify the source before relying on it.";
@@ -154,7 +154,7 @@ namespace SynoDex
             }
             catch (OperationCanceledException) { StatusText.Text = "Local AI request canceled or timed out."; return null; }
             catch (Exception ex) { StatusText.Text = Friendly(ex); return null; }
-            finally { if (provider != null) { await provider.DisposeAsync(); provider = null; } converting = null; Busy(false); }
+            finally { if (provider != null) { await provider.DisposeAsync(); provider = null; } operation = null; Busy(false); }
         }
         async void Ask_Click(object sender, RoutedEventArgs e) => _ = await AskAsync(QuestionBox.Text);
         /// <summary>
@@ -164,13 +164,13 @@ namespace SynoDex
         async void Setup_Click(object sender, RoutedEventArgs e)
         {
             if (MessageBox.Show(this, $"Download local AI?\n\nModel: Qwen2.5 1.5B (Apache-2.0), about 1.12 GB\nRuntime: llama.cpp (MIT), about 18 MB\nStorage: { AiModelSetup.Root }\n\nRequires 64-bit Intel/AMD Windows. 8 GB RAM minimum planning target; 16 GB recommended. CPU only; no NVIDIA GPU needed. Allow 2.5 GB free disk.\n\nOnly model/runtime files are downloaded. Your document is not sent. Internet is needed only for setup.", "Local AI setup", MessageBoxButton.OKCancel, MessageBoxImage.Information) != MessageBoxResult.OK) return;
-            using var cancellation = new CancellationTokenSource(); converting = cancellation; Busy(true);
-            try { await AiModelSetup.InstallAsync(new Progress<string>(s => { if (ReferenceEquals(converting, cancellation)) StatusText.Text = s; }), cancellation.Token); StatusText.Text = "Local AI is ready."; }
+            using var cancellation = new CancellationTokenSource(); operation = cancellation; Busy(true);
+            try { await AiModelSetup.InstallAsync(new Progress<string>(s => { if (ReferenceEquals(operation, cancellation)) StatusText.Text = s; }), cancellation.Token); StatusText.Text = "Local AI is ready."; }
             catch (OperationCanceledException) { StatusText.Text = "AI download canceled. You can retry later."; }
             catch (Exception ex) { StatusText.Text = Friendly(ex); }
-            finally { converting = null; Busy(false); }
+            finally { operation = null; Busy(false); }
         }
-        void Cancel_Click(object sender, RoutedEventArgs e) => converting?.Cancel();
+        void Cancel_Click(object sender, RoutedEventArgs e) => operation?.Cancel();
         void Source_Click(object sender, RoutedEventArgs e)
         {
             if (source is null || busy) return;

@@ -1,9 +1,8 @@
 namespace SynoDex;
 
 /// <summary>
-/// Gates the AI rail so other branches can inject a test double
-/// (overview.md Section 2 rule 3, testability seam). Chunks arriving here
-/// are already bounded (AiPacker), but the provider also bounds the batch
+/// The provider AiPdfService asks for quotes. Chunks arriving here are
+/// already bounded by AiPdfService, but the provider also bounds the batch
 /// it actually sends.
 /// </summary>
 internal interface IAiProvider : IAsyncDisposable

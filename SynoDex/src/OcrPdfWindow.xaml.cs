@@ -24,7 +24,7 @@ public partial class OcrPdfWindow : Window
     private CancellationTokenSource? recognizing;
     /// <summary>
     /// Injectable so a renderer can be supplied in place of IsolatedPdfPreview; the default renders
-    /// at a page width of 1600.
+    /// at most 1600 pixels on the longer side.
     /// </summary>
     private readonly Func<byte[], int, CancellationToken, Task<BitmapSource?>> renderPreview;
     private CancellationTokenSource? previewLoading;
@@ -345,7 +345,7 @@ public partial class OcrPdfWindow : Window
     /// </summary>
     private static string Friendly(Exception ex) => ex switch
     {
-        InvalidOperationException message => message.Message,
+        InvalidOperationException invalid => invalid.Message,
         IOException or UnauthorizedAccessException => "Unable to access the file. Check that it exists, close any editor using it, and choose a writable destination.",
         _ => "Unable to process this PDF. Check the scan and the installed OCR files."
     };

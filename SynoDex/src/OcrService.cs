@@ -118,9 +118,9 @@ internal static class OcrService
                 // Resolution is capped three ways: 300 dpi (300/72 pixels per point), 6000 pixels
                 // on the longer side, and about 20 million pixels in total. A Letter page (612x792
                 // pt) keeps 300/72, giving 3300 pixels on its long side.
-                double dpi = Math.Min(300d / 72, Math.Min(6000d / Math.Max(size.Width, size.Height), Math.Sqrt(20_000_000d / (size.Width * size.Height))));
-                int renderWidth = Math.Max(208, (int)Math.Round(Math.Max(size.Width, size.Height) * dpi));
-                BitmapSource? bitmap = await IsolatedPdfPreview.RenderAsync(renderBytes, index, cancellation, maxPixels: renderWidth);
+                double pixelsPerPoint = Math.Min(300d / 72, Math.Min(6000d / Math.Max(size.Width, size.Height), Math.Sqrt(20_000_000d / (size.Width * size.Height))));
+                int pixels = Math.Max(208, (int)Math.Round(Math.Max(size.Width, size.Height) * pixelsPerPoint));
+                BitmapSource? bitmap = await IsolatedPdfPreview.RenderAsync(renderBytes, index, cancellation, maxPixels: pixels);
                 if (bitmap is null) throw new InvalidOperationException($"Page {index + 1} could not be rendered safely for OCR.");
                 // The same image path is reused for every page, while text outputs get one name
                 // per page index.

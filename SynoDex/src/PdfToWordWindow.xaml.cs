@@ -15,9 +15,6 @@ using System.Runtime.InteropServices;
 using System.Text.Json;
 using Microsoft.Win32;
 using Color = System.Windows.Media.Color;
-using DocxEmu = DocumentFormat.OpenXml.Wordprocessing;
-using OpenXmlPackage = DocumentFormat.OpenXml.Packaging;
-using OpenXmlValidation = DocumentFormat.OpenXml.Validation;
 using PdfSharp.Drawing;
 using PdfSharp.Pdf;
 using PdfSharp.Pdf.Content;
@@ -57,11 +54,11 @@ public partial class PdfToWordWindow : Window
         InitializeComponent();
         SourceInitialized += (_, _) =>
         {
-            var h = System.Windows.Interop.HwndSource.FromHwnd(new System.Windows.Interop.WindowInteropHelper(this).Handle);
-            if (h is not null) h.CompositionTarget.RenderMode = System.Windows.Interop.RenderMode.SoftwareOnly;
+            var hwndSource = System.Windows.Interop.HwndSource.FromHwnd(new System.Windows.Interop.WindowInteropHelper(this).Handle);
+            if (hwndSource is not null) hwndSource.CompositionTarget.RenderMode = System.Windows.Interop.RenderMode.SoftwareOnly;
         };
         if (!available)
-            RequirementText.Text = "Microsoft Word is required for PDF to Word conversion in this version of AlveFen.";
+            RequirementText.Text = PdfWordSource.Requirement;
         Closing += (_, e) =>
         {
             // Closing is refused while busy, because conversion and the Word cleanup must finish
@@ -148,10 +145,10 @@ public partial class PdfToWordWindow : Window
             {
                 using var stream = new MemoryStream(selected!.Bytes);
                 using var doc = PdfReader.Open(stream, PdfDocumentOpenMode.Import);
-                var page = PdfPagePlacement.GetDisplaySize(doc.Pages[index]);
+                var points = PdfPagePlacement.GetDisplaySize(doc.Pages[index]);
                 // PDF points are 1/72 inch and WPF units are 1/96 inch, so a 612 × 792 pt page
                 // becomes 816 × 1056.
-                return new Size(page.Width * 96 / 72, page.Height * 96 / 72);
+                return new Size(points.Width * 96 / 72, points.Height * 96 / 72);
             }, loading.Token);
             // A result is applied only if the window is open, this load was not superseded and the
             // same PDF is still loaded. Otherwise a slow render could overwrite a newer page.
@@ -189,10 +186,10 @@ public partial class PdfToWordWindow : Window
             InfoText.Text = $"PDF · {source.Bytes.Length / 1024.0:N1} KB · {source.PageCount} page{(source.PageCount == 1 ? "" : "s")}";
             PreviewHint.Text = source.Notice;
             StatusText.Text = !wordAvailable
-                ? "Microsoft Word is required for PDF to Word conversion in this version of AlveFen."
+                ? PdfWordSource.Requirement
                 : source.CanConvert
                 ? "Ready to convert. Review the resulting DOCX in Word."
-                : "This PDF appears to contain scanned pages or outlined text. OCR support belongs in the OCR tool; this tool does not perform OCR.";
+                : PdfWordSource.ScannedMessage;
         }
         catch (Exception ex) { PreviewHint.Text = "No PDF loaded."; StatusText.Text = Friendly(ex); }
         finally { Busy(false); }
@@ -270,11 +267,11 @@ internal static class PdfWordImportSettings
     private sealed record Previous(string Key, int? Value);
     internal static void SuppressWarning(string directory)
     {
-        using var wordProgId = Registry.ClassesRoot.OpenSubKey(@"Word.Application\CurVer");
+        using var curVerKey = Registry.ClassesRoot.OpenSubKey(@"Word.Application\CurVer");
         // CurVer holds a ProgID ending in a version number, for example "Word.Application.16"
         // gives 16. A missing key, a non-numeric suffix or a version below 15 stops the conversion
         // here.
-        if (wordProgId?.GetValue(null) is not string progId || !int.TryParse(progId.Split('.').Last(),
+        if (curVerKey?.GetValue(null) is not string progId || !int.TryParse(progId.Split('.').Last(),
             out var version) || version < 15)
             throw new InvalidOperationException("PDF to Word requires Microsoft Word 2013 or later " +
                 "with PDF import support.");

@@ -14,7 +14,7 @@ static class WordPdfConverter
         => ConvertCoreAsync(source.Path, source.Bytes, output, false, timeout);
     internal static async Task ConvertCoreAsync(string sourcePath, byte[] sourceBytes, string output, bool pdfToWord, TimeSpan? timeout = null)
     {
-        if (!IsAvailable) throw new InvalidOperationException(pdfToWord ? "Microsoft Word is required for PDF to Word conversion in this version of AlveFen." : Requirement);
+        if (!IsAvailable) throw new InvalidOperationException(pdfToWord ? PdfWordSource.Requirement : Requirement);
         var extension = pdfToWord ? ".docx" : ".pdf";
         // The output must have the expected extension and must not resolve to the source path.
         // Otherwise a conversion could overwrite its own input.

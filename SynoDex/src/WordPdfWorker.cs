@@ -16,7 +16,7 @@ internal static class WordPdfWorker
         dynamic? probeDocument = null;
         dynamic? window = null;
         var owningApplication = false;
-        var linksSet = false;
+        var optionsChanged = false;
         var previousLinks = false;
         var previousPrint = false;
         var previousSave = false;
@@ -30,8 +30,8 @@ internal static class WordPdfWorker
         {
             var wordType = Type.GetTypeFromProgID("Word.Application");
             if (wordType is null) throw new InvalidOperationException(pdfToWord
-                ? "Microsoft Word is required for PDF to Word conversion in this version of AlveFen."
-                : "Microsoft Word is required for Word to PDF conversion on this version of AlveFen.");
+                ? PdfWordSource.Requirement
+                : WordPdfConverter.Requirement);
             if (pdfToWord) PdfWordImportSettings.SuppressWarning(directory);
             application = Activator.CreateInstance(wordType);
             owningApplication = true;
@@ -70,7 +70,7 @@ internal static class WordPdfWorker
             previousSave = wordOptions.SaveNormalPrompt;
             // Set before the options are changed, so the finally block restores them even if a
             // later assignment throws.
-            linksSet = true;
+            optionsChanged = true;
             wordOptions.UpdateLinksAtOpen = false;
             wordOptions.UpdateFieldsAtPrint = false;
             wordOptions.SaveNormalPrompt = false;
@@ -79,11 +79,10 @@ internal static class WordPdfWorker
             // than inside Word.
             if (pdfToWord) PdfWordSource.Load(source).EnsureConvertible();
             else WordSource.Load(source);
-            dynamic wordDocument = documents.Open(FileName: source, ConfirmConversions: false,
+            exportDocument = documents.Open(FileName: source, ConfirmConversions: false,
                 ReadOnly: true, AddToRecentFiles: false, PasswordDocument: "", PasswordTemplate: "",
                 Revert: false, WritePasswordDocument: "", WritePasswordTemplate: "", Visible: false,
                 OpenAndRepair: false, NoEncodingDialog: true);
-            exportDocument = wordDocument;
             if (pdfToWord) {
                 exportDocument.SaveAs2(FileName: Path.Combine(directory, "output.docx"), FileFormat: 16, AddToRecentFiles: false);
             }
@@ -106,7 +105,7 @@ internal static class WordPdfWorker
             if (owningApplication)
             {
                 try { if (exportDocument is not null) exportDocument.Close(SaveChanges: 0); } catch { }
-                if (linksSet)
+                if (optionsChanged)
                 {
                     try { options!.UpdateLinksAtOpen = previousLinks; options.UpdateFieldsAtPrint = previousPrint; options.SaveNormalPrompt = previousSave; } catch { }
                 }

@@ -38,11 +38,11 @@ public partial class WordToPdfWindow : Window
         InitializeComponent();
         SourceInitialized += (_, _) =>
         {
-            if (System.Windows.Interop.HwndSource.FromHwnd(new System.Windows.Interop.WindowInteropHelper(this).Handle) is { } source)
-                source.CompositionTarget.RenderMode = System.Windows.Interop.RenderMode.SoftwareOnly;
+            if (System.Windows.Interop.HwndSource.FromHwnd(new System.Windows.Interop.WindowInteropHelper(this).Handle) is { } hwndSource)
+                hwndSource.CompositionTarget.RenderMode = System.Windows.Interop.RenderMode.SoftwareOnly;
         };
         if (!wordAvailable)
-            RequirementText.Text = "Microsoft Word is required for Word to PDF conversion on this version of AlveFen.";
+            RequirementText.Text = WordPdfConverter.Requirement;
         Closing += (_, e) =>
         {
             if (busy)
@@ -90,10 +90,10 @@ public partial class WordToPdfWindow : Window
             // Building the preview needs the same conversion as the real PDF, so it is skipped
             // when conversion is unavailable.
             if (wordAvailable) await PreparePreviewAsync(source);
-            else PreviewHint.Text = "Microsoft Word is required for Word to PDF conversion on this version of AlveFen.";
+            else PreviewHint.Text = WordPdfConverter.Requirement;
             StatusText.Text = wordAvailable
                 ? "Ready to convert. The original Word document will remain unchanged."
-                : "Microsoft Word is required for Word to PDF conversion on this version of AlveFen.";
+                : WordPdfConverter.Requirement;
         }
         catch (Exception ex)
         {
@@ -243,8 +243,8 @@ public partial class WordToPdfWindow : Window
         // This can run while InitializeComponent is still assigning the named elements, for
         // example from the SizeChanged handler.
         if (ZoomText is null) return;
-        bool has = PageImage.Source is not null && pageSize.Width > 0 && pageSize.Height > 0;
-        if (has)
+        bool ready = PageImage.Source is not null && pageSize.Width > 0 && pageSize.Height > 0;
+        if (ready)
         {
             // Fit Page takes the smaller of the width and height ratios, capped at 300%, with 2
             // units of slack against scrollbars. For example, an 816×1056 page in a 900×600
@@ -256,11 +256,11 @@ public partial class WordToPdfWindow : Window
             PageImage.Height = pageSize.Height * zoom;
         }
         else PageImage.Width = PageImage.Height = 0;
-        ZoomText.Text = has ? $"{zoom * 100:0}%" : "—";
+        ZoomText.Text = ready ? $"{zoom * 100:0}%" : "—";
         ZoomModeText.Text = fitPage ? "Fit Page" : "";
-        ZoomOutButton.IsEnabled = has && !busy && zoom > .25;
-        ZoomInButton.IsEnabled = has && !busy && zoom < 3;
-        FitPageButton.IsEnabled = has && !busy;
+        ZoomOutButton.IsEnabled = ready && !busy && zoom > .25;
+        ZoomInButton.IsEnabled = ready && !busy && zoom < 3;
+        FitPageButton.IsEnabled = ready && !busy;
     }
 
     void ZoomOut_Click(object sender, RoutedEventArgs e) => StepZoom(false);
