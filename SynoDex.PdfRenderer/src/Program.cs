@@ -49,7 +49,7 @@ internal static class Program
                 var requestedPixels = int.Parse(
                     await File.ReadAllTextAsync(Path.Combine(transferRoot, "pixels.txt")).ConfigureAwait(false),
                     CultureInfo.InvariantCulture);
-                // Both sizes are checked before the PDF is opened, so a bad request fails without
+                // Both requested values are checked before the PDF is opened, so a bad request fails without
                 // loading the document.
                 if (requestedPixels is < 208 or > 6000
                     || requestedPage < 0)

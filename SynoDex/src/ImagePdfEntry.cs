@@ -1,10 +1,7 @@
 using System.ComponentModel;
 using System.IO;
 using System.Threading;
-using System.Windows;
-using System.Windows.Controls;
 using System.Windows.Media.Imaging;
-using Microsoft.Win32;
 
 namespace SynoDex;
 
@@ -41,10 +38,10 @@ public sealed class ImagePdfEntry(string path) : INotifyPropertyChanged
                     using FileStream stream = new(FilePath, FileMode.Open, FileAccess.Read, FileShare.Read);
                     // DelayCreation reads only the header to get the pixel size without decoding
                     // the full image.
-                    BitmapDecoder information = BitmapDecoder.Create(stream,
+                    BitmapDecoder decoder = BitmapDecoder.Create(stream,
                         BitmapCreateOptions.DelayCreation, BitmapCacheOption.None);
-                    int sourceWidth = information.Frames[0].PixelWidth;
-                    int sourceHeight = information.Frames[0].PixelHeight;
+                    int sourceWidth = decoder.Frames[0].PixelWidth;
+                    int sourceHeight = decoder.Frames[0].PixelHeight;
                     // The same stream is reread for the real decode, so it is rewound first.
                     stream.Position = 0;
                     BitmapImage image = new();

@@ -5,12 +5,11 @@ using Microsoft.Win32;
 using PdfSharp;
 using PdfSharp.Drawing;
 using PdfSharp.Pdf;
-using PdfDocument = PdfSharp.Pdf.PdfDocument;
 
 namespace SynoDex
 {
     /// <summary>
-    /// Venster dat afbeeldingen verzamelt, ordent en samenvoegt tot een PDF.
+    /// Window that collects images, puts them in order and combines them into one PDF.
     /// </summary>
     public partial class ImageToPdfWindow : Window
     {

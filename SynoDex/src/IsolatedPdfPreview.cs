@@ -10,10 +10,10 @@ using System.Windows.Media.Imaging;
 
 namespace SynoDex;
 
-/// <summary>Rendert PDF-pagina's via een eenmalig previewworkerproces met een tijdelijke werkmap.</summary>
+/// <summary>Renders PDF pages through a one-off preview worker process with a temporary working folder.</summary>
 internal static class IsolatedPdfPreview
 {
-    /// <summary>Rendert een pagina als afbeelding, of geeft null terug als het renderen mislukt.</summary>
+    /// <summary>Renders a page as an image, or returns null when rendering fails.</summary>
     internal static async Task<BitmapSource?> RenderAsync(
         byte[] pdf,
         int pageIndex,
@@ -23,7 +23,7 @@ internal static class IsolatedPdfPreview
         int maxPixels = 1600)
         => (await RenderPageAsync(pdf, pageIndex, cancellation, timeout, launch, maxPixels))?.Image;
 
-    /// <summary>Rendert één pagina met de afmetingen van diezelfde pagina in een samenhangend resultaat.</summary>
+    /// <summary>Renders one page together with that same page's size in one consistent result.</summary>
     internal static async Task<RenderedPage?> RenderPageAsync(
         byte[] pdf,
         int pageIndex,

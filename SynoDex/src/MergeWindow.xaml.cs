@@ -45,8 +45,8 @@ public sealed class MergePdfEntry : INotifyPropertyChanged
                 Notify(nameof(PageCountText));
             }
             catch { PageCountText = "Page count unavailable"; Notify(nameof(PageCountText)); }
-            var image = await PdfThumbnailRenderer.RenderAsync(await File.ReadAllBytesAsync(FilePath), 0);
-            Thumbnail = image; PreviewStatus = ""; Notify(nameof(Thumbnail));
+            Thumbnail = await PdfThumbnailRenderer.RenderAsync(await File.ReadAllBytesAsync(FilePath), 0);
+            PreviewStatus = ""; Notify(nameof(Thumbnail));
         }
         catch { PreviewStatus = "Preview unavailable — the file can still be removed or merged."; }
         finally { Notify(nameof(PreviewStatus)); PreviewGate.Release(); }

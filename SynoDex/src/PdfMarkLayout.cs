@@ -29,14 +29,14 @@ internal static class PdfMarkLayout
     internal static List<PdfMark> Build(Size[] sizes, PdfMarkSettings settings, int current, string filename, DateTime date)
     {
         settings.Validate();
-        var marked = settings.Watermark ? settings.WatermarkRange.Resolve(sizes.Length, current) : [];
+        var watermarkPages = settings.Watermark ? settings.WatermarkRange.Resolve(sizes.Length, current) : [];
         var numberedPages = settings.Numbers ? settings.NumberRange.Resolve(sizes.Length, current) : [];
-        var headersAndFooters = settings.HeaderFooter ? settings.HeaderRange.Resolve(sizes.Length, current) : [];
+        var headerFooterPages = settings.HeaderFooter ? settings.HeaderRange.Resolve(sizes.Length, current) : [];
         var result = new List<PdfMark>();
-        EditOverlay? image = settings.Watermark ? settings.ImageWatermark
+        EditOverlay? watermark = settings.Watermark ? settings.ImageWatermark
             ? new() { Kind = EditOverlayKind.Image, ImageBytes = WithOpacity(settings.ImageBytes, settings.Opacity) }
             : Text(settings.WatermarkText, settings.WatermarkFontSize) : null;
-        if (settings.Watermark && settings.ImageWatermark) image!.BuildAppearance();
+        if (settings.Watermark && settings.ImageWatermark) watermark!.BuildAppearance();
         // The page and size are declared outside the loop because the local Place reads them for
         // each mark it adds.
         int page;
@@ -52,7 +52,7 @@ internal static class PdfMarkLayout
             // The header row height is about 1.7 lines plus padding, capped at a sixth of the area
             // height. A font size of 10 gives 21.
             var markHeight = Math.Min(settings.HeaderFontSize * 1.7 + 4, (size.Height - 2 * margin) / 6);
-            if (headersAndFooters.Contains(page))
+            if (headerFooterPages.Contains(page))
             {
                 var cell = area.Width / 3;
                 for (var column = 0; column < 3; column++)
@@ -79,15 +79,15 @@ internal static class PdfMarkLayout
                 Place(Text(Expand(settings.NumberFormat, page), settings.NumberFontSize), new(margin, y, area.Width, h), Align(settings.NumberPosition), 0, 1, "Page number");
                 if (top) topUsed += h + 6; else bottomUsed += h + 6;
             }
-            if (marked.Contains(page))
+            if (watermarkPages.Contains(page))
             {
                 // The watermark uses only the space left between the bands. The minimum of 1 keeps
                 // the height positive when the bands fill the page.
                 var watermarkArea = new Rect(margin, margin + topUsed, area.Width, Math.Max(1, size.Height - 2 * margin - topUsed - bottomUsed));
-                var scale = settings.ImageWatermark ? settings.ImageWidth / image!.NaturalSize.Width : 1;
+                var scale = settings.ImageWatermark ? settings.ImageWidth / watermark!.NaturalSize.Width : 1;
                 // Image opacity is already baked into the PNG alpha channel, so 1 is passed here
                 // to avoid applying it a second time.
-                Place(image!, watermarkArea, Align(settings.WatermarkPosition), settings.Rotation, settings.ImageWatermark ? 1 : settings.Opacity, "Watermark", scale, settings.WatermarkPosition);
+                Place(watermark!, watermarkArea, Align(settings.WatermarkPosition), settings.Rotation, settings.ImageWatermark ? 1 : settings.Opacity, "Watermark", scale, settings.WatermarkPosition);
             }
         }
         return result;
@@ -120,9 +120,9 @@ internal static class PdfMarkLayout
             // preview image has the same size as the placement even where the rotated content
             // leaves corners empty.
             group.Children.Add(new GeometryDrawing(Brushes.Transparent, null, new RectangleGeometry(new(0, 0, rotated.Width, rotated.Height))));
-            var preview = new DrawingGroup { Transform = new MatrixTransform(m), Opacity = opacity };
-            preview.Children.Add(new ImageDrawing(appearance.Preview, new(default, natural)));
-            group.Children.Add(preview);
+            var content = new DrawingGroup { Transform = new MatrixTransform(m), Opacity = opacity };
+            content.Children.Add(new ImageDrawing(appearance.Preview, new(default, natural)));
+            group.Children.Add(content);
             group.Freeze();
             var drawing = new DrawingImage(group);
             drawing.Freeze();

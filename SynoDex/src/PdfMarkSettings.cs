@@ -50,7 +50,7 @@ internal sealed record PdfMarkSettings
     /// pass one.
     /// </summary>
     private static bool Valid(double value, double min, double max) => double.IsFinite(value) && value >= min && value <= max;
-    /// <summary>Expands a header/footer template. The numbered position counts only selected pages.</summary>
+    /// <summary>Expands a header, footer or page-number template. The numbered position counts only selected pages.</summary>
     internal string Expand(string template, int page, int total, int[] numberedPages, string filename, DateTime date)
     {
         // Page is matched by value in numberedPages, so it must use the same page indexing as that
