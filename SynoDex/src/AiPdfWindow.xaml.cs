@@ -30,7 +30,7 @@ namespace SynoDex
             AskButton.IsEnabled = SummaryButton.IsEnabled = !value && document?.Chunks.Length > 0; QuestionBox.IsEnabled = SummaryMode.IsEnabled = !value; SetupButton.IsEnabled = !value;
             SetupButton.Content = AiModelSetup.Available ? "Reinstall AI Model…" : "Download AI Model…";
             SourceButton.IsEnabled = !value && source != null; Progress.Visibility = value ? Visibility.Visible : Visibility.Collapsed;
-            // Cancel is only enabled when a cancelable operation is tracked in operation.
+            // Cancel is only enabled while a cancelable operation is tracked.
             CancelButton.IsEnabled = value && operation != null; UpdatePageButtons(); UpdateZoom();
         }
         internal void SetZoom(double value)
